@@ -1,0 +1,467 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Linq;
+
+using Monocle;
+using Microsoft.Xna.Framework;
+using Celeste.Mod.Entities;
+using Celeste.Mod.MelbeRel;
+using MonoMod.Cil;
+using System.Collections.Generic;
+using Microsoft.Xna.Framework.Graphics;
+using Celeste.Mod.WeaponryAPI.Entities;
+using Celeste.Mod.WeaponryAPI;
+using Celeste.Mod.WeaponryAPI.Components;
+
+namespace Celeste.Mod.MelbeRel.Entities;
+
+/// <summary>
+/// Tool entity that follows the player and runs the hook through three states: 0 held, 1 flying and
+/// 2 attached. One coroutine drives all of them, and Render draws the rope whenever the state is
+/// not 0.
+/// </summary>
+public class GrappleHook : Weapon {
+    private Sprite sprite;
+    private Glider glider;
+    // 0 = Holding, 1 = Projectile, 2 = Hooked
+    private int state = 0;
+    /// <summary>
+    /// Rope length set at the moment of latching. While the state is 2 the player is pulled back
+    /// whenever they get farther than this, and right click on terrain shortens it.
+    /// </summary>
+    private float maxDistance = 0f;
+    public GrappleHook(EntityData data, Vector2 offset) : base(data.Position + offset) {
+        Collider = new Hitbox(4, 4, -2, -2);
+        sprite = GFX.SpriteBank.Create("dh_grapple");
+        Add(new Coroutine(RunLoop()));
+        Depth = -50000;
+    }
+    private IEnumerator RunLoop() {
+        Vector2 speed = Vector2.Zero;
+        Entity hit = null;
+        Entity hitGlider = null;
+        Entity hitWarp = null;
+        Entity hitGoal = null;
+        bool buffered = false;
+        // The player and level are read once when the coroutine first runs. A player who is
+        // removed and re-added later is not picked up again.
+        Player player = Scene.Tracker.GetEntity<Player>();
+        Level level = Scene as Level;
+        bool isActive = true;
+        while (true) {
+        Vector2 mousePosition = Cursor.MousePosition;
+             if (state == 0) {
+                 if (player != null) {
+                     Position = player.Position;
+                     Position.Y -= 7;
+                     // Pressing arms a throw, and releasing performs it. Left click clears
+                     // isActive, so a press that overlaps firing the hook does not also throw.
+                     if (((MInput.Mouse.PressedRightButton || WeaponryAPIModule.Settings.RightClickAlternative.Pressed) && player.Dashes > 0)&& player != null) {
+                        Audio.Play("event:/melberel_unsheath_hookpoint");
+                        isActive=true;
+                     }
+                     if (((MInput.Mouse.ReleasedRightButton || WeaponryAPIModule.Settings.RightClickAlternative.Released) && player.Dashes > 0) && isActive && player != null) {
+                         Audio.Play("event:/melberel_release_hookpoint");
+                         var h = new GrappleHookPoint(new EntityData(), Vector2.Zero);
+                         h.Position = player.Position;
+                         // The aim point is the cursor moved down 8, which matches the aim used
+                         // for the hook itself.
+                         float hookAngle = Calc.Angle(player.Position, new Vector2(mousePosition.X, mousePosition.Y + 8));
+                         // The launch velocity is 400 toward the cursor plus the player's own
+                         // speed. For example, aiming straight right while running at 90 gives
+                         // (490, 0).
+                         h.Speed = new Vector2((float)Math.Cos(hookAngle), (float)Math.Sin(hookAngle)) * 400f + player.Speed;
+                         h.gravity = 100f;
+                         // The anchor lives for 3 seconds. Negative life (the anchor's default)
+                         // would keep it indefinitely.
+                         h.life = 3f;
+                         level.Add(h);
+                         // Each throw costs one dash, and the Dashes > 0 check above means it
+                         // never goes below zero.
+                         player.Dashes--;
+                         h = null;
+                     }
+                     // The hook cannot be fired during a dream dash. The rotation fixed here is
+                     // the flight direction for the whole throw.
+                     if ((MInput.Mouse.PressedLeftButton || WeaponryAPIModule.Settings.LeftClickAlternative.Pressed) && player.StateMachine.State != Player.StDreamDash) {
+                        state = 1;
+                        sprite.Rotation = Calc.Angle(player.Position, new Vector2(mousePosition.X, mousePosition.Y + 8f));
+                        isActive = false;
+                    }
+                }
+            }
+            if (state == 1 && player != null) {
+                bool flying = true;
+                float travel = 0f;
+                glider = null;
+                while (flying) {
+                    // Leaving the state during a cutscene does not end this inner loop. It stops
+                    // only after a hit or once the travel limit is reached.
+                    if (level.InCutscene)
+                        state = 0;
+
+                    // Each frame runs 14 substeps of 120 * DeltaTime, which is about 2 pixels each
+                    // at 60 fps. That is roughly 28 pixels per frame, and the small steps keep the
+                    // hook from passing through thin colliders.
+                    for (int index = 0; index < 14; ++index) {
+                        if (flying && player != null) {
+                            travel += Engine.DeltaTime * 120f;
+                            Position.X += (float)Math.Cos(sprite.Rotation) * Engine.DeltaTime * 120f;
+                            Position.Y += (float)Math.Sin(sprite.Rotation) * Engine.DeltaTime * 120f;
+                            // Flight ends after 200 pixels of travel, about 7 to 8 frames at 60
+                            // fps, and then the hook returns to the player.
+                            if (travel > 200f)
+                                flying = false;
+
+                            hit = CollideFirst<Solid>(Position);
+                            if (hit == null) hit = CollideFirst<JumpThru>(Position);
+                            if (hit == null) hit = CollideFirst<CrystalStaticSpinner>(Position);
+                            if (hit == null) hit = CollideFirst<DustStaticSpinner>(Position);
+                            // These types are found by scanning for a point hit rather than
+                            // through CollideFirst. An earlier match is overwritten by a later
+                            // list, so the last matching type wins.
+                            if (hit == null) {
+                                foreach (DustRotateSpinner dd in Scene.Entities.FindAll<DustRotateSpinner>()) {
+                                    if (dd.CollidePoint(Position)) {
+                                        hit = dd;
+                                        break;
+                                    }
+                                }
+
+                                foreach (DustTrackSpinner ds in Scene.Entities.FindAll<DustTrackSpinner>()) {
+                                    if (ds.CollidePoint(Position)) {
+                                        hit = ds;
+                                        break;
+                                    }
+                                }
+
+                                foreach (GrappleHookPoint grapple in Scene.Entities.FindAll<GrappleHookPoint>()) {
+                                    if (grapple.CollidePoint(Position)) {
+                                        hit = grapple;
+                                        break;
+                                    }
+                                }
+
+                                foreach (FireBall fire in Scene.Entities.FindAll<FireBall>()) {
+                                    if (fire.CollidePoint(Position)) {
+                                        hit = fire;
+                                        break;
+                                    }
+                                }
+                            }
+                            
+                            if (hit != null) {
+                                hitGlider = null;
+                                hitWarp = null;
+                                flying = false;
+                                // The offset from the target is stored so that the hook stays
+                                // pinned to the same spot while the target moves.
+                                speed = Position - hit.Position;
+                                maxDistance = Vector2.Distance(Position, player.Position);
+                                state = 2;
+                                // Pushes the hook 9 pixels further along its flight so it sits
+                                // inside the surface. The substeps still run after a hit, so each
+                                // later check can override this one.
+                                Position.X += (float)Math.Cos(sprite.Rotation) * 9f;
+                                Position.Y += (float)Math.Sin(sprite.Rotation) * 9f;
+                                Audio.Play("event:/melberel_grapple_land");
+                            }
+
+                            // The checks run in order: terrain, then enemies, then objects within
+                            // range, then carryables. Each later match clears the earlier targets,
+                            // so the last match takes priority.
+                            try {
+                                hitGlider = CollideFirst<FinalBoss>(Position);
+                                if (hitGlider == null) hitGlider = CollideFirst<FlyFeather>(Position);
+                                if (hitGlider == null) {
+                                    foreach (Entity en in Scene.Entities) {
+                                        if (en is Enemy && en.Collider.Collide(Position)) {
+                                            hitGlider = en;
+                                            break;
+                                        }
+                                    }
+                                }
+                            } catch {}
+
+                            if (hitGlider != null) {
+                                hit = null;
+                                hitWarp = null;
+                                flying = false;
+                                speed = Position - hitGlider.Position;
+                                maxDistance = Vector2.Distance(Position, player.Position);
+                                state = 2;
+                                Position.X += (float)Math.Cos(sprite.Rotation) * 9f;
+                                Position.Y += (float)Math.Sin(sprite.Rotation) * 9f;
+                                Audio.Play("event:/melberel_grapple_land");
+                            }
+                            
+                            // These are distance checks against entity positions with a radius of
+                            // 10 or 15, not collider checks. Refills are collected right away and
+                            // do not latch.
+                            buffered = false;
+                            try {
+                                foreach (Entity en in level.Entities) {
+                                    if (en is Booster b) {
+                                        if (Vector2.Distance(b.Position, Position) <= 10){
+                                            buffered = true;
+                                            hitGoal = en;
+                                            flying = false;
+                                        }
+                                    } if (en is BadelineBoost bb) {
+                                        if (Vector2.Distance(bb.Position, Position) <= 15){
+                                            buffered = true;
+                                            hitGoal = en;
+                                            flying = false;
+                                        }
+                                    } if (en is FlingBird fbb) {
+                                        if (Vector2.Distance(fbb.Position, Position) <= 10){
+                                            buffered = true;
+                                            hitGoal = en;
+                                            flying = false;
+                                        }
+                                    } if (en is Bumper bbb) {
+                                        if (Vector2.Distance(bbb.Position, Position) <= 15){
+                                            buffered = true;
+                                            flying = false;
+                                            hitGoal = en;
+                                        }
+                                    } if (en is Snowball sn) {
+                                        if (Vector2.Distance(sn.Position, Position) <= 15){
+                                            buffered = true;
+                                            flying = false;
+                                            hitGoal = en;
+                                        }
+                                    } if (en is Puffer p) {
+                                        if (Vector2.Distance(p.Position, Position) <= 15){
+                                            buffered = true;
+                                            flying = false;
+                                            hitGoal = en;
+                                        }
+                                    } if (en is Refill r) {
+                                        if (Vector2.Distance(r.Position, Position) <= 15 && r.respawnTimer <= 0){
+                                            r.OnPlayer(player);
+                                        }
+                                    } if (en is WarpHook wh) {
+                                        if (Vector2.Distance(wh.Position, Position) <= 15){
+                                            buffered = true;
+                                            flying = false;
+                                            hitGoal = en;
+                                        }
+                                    }
+                                }
+                            } catch {}
+
+                            if (buffered) {
+                                hit = null;
+                                hitWarp = null;
+                                hitGlider = null;
+                                flying = false;
+                                // No offset is stored for range targets. The hook stays where it
+                                // landed, and the player is pulled toward that point.
+                                maxDistance = Vector2.Distance(Position, player.Position);
+                                state = 2;
+                                Position.X += (float)Math.Cos(sprite.Rotation) * 9f;
+                                Position.Y += (float)Math.Sin(sprite.Rotation) * 9f;
+                                Audio.Play("event:/melberel_grapple_land");
+                            }
+
+
+                            // Carryables and seekers become hitWarp, which holding right click
+                            // pulls toward the player.
+                            try {
+                                hitWarp = CollideFirst<TheoCrystal>(Position);
+                                if (hitWarp == null) hitWarp = CollideFirst<Seeker>(Position);
+                                if (hitWarp == null) hitWarp = CollideFirst<Glider>(Position);
+                            } catch {}
+
+                            if (hitWarp != null) {
+                                hit = null;
+                                hitGlider = null;
+                                buffered = false;
+                                flying = false;
+                                speed = Position - hitWarp.Position;
+                                maxDistance = Vector2.Distance(Position, player.Position);
+                                state = 2;
+                                Position.X += (float)Math.Cos(sprite.Rotation) * 9f;
+                                Position.Y += (float)Math.Sin(sprite.Rotation) * 9f;
+                                Audio.Play("event:/melberel_grapple_land");
+                            }
+                        }
+                    }
+                    yield return null;
+                }
+                // Reaching this point still in state 1 means nothing was hit, so the hook snaps
+                // back to the player.
+                if (state == 1) {
+                    state = 0;
+                    Position = player.Position;
+                    Position.Y -= 7;
+                }
+            }
+            try {
+                if (state == 2 && player != null) {
+                    if (level.InCutscene)
+                        state = 0;
+
+                    // The glider field is reset to null when firing begins and is never set, so
+                    // this branch does not run.
+                    if (glider != null) {
+                        glider.Position = player.Position + new Vector2(0, -10);
+                        Position = glider.Position;
+                        // The rope lets go when no hold input is active, or, in toggle mode, on a
+                        // fresh press.
+                        if (!(MInput.Mouse.CheckLeftButton || WeaponryAPIModule.Settings.LeftClickAlternative || MelbeRelModule.Settings.GrappleUseToggle) || (MInput.Mouse.PressedLeftButton || WeaponryAPIModule.Settings.LeftClickAlternative.Pressed) && MelbeRelModule.Settings.GrappleUseToggle) {
+                            glider = null;
+                            state = 0;
+                            player.Sprite.Play("held");
+                        }
+                    } else {
+                        if (hit != null) {
+                            Position = hit.Position + speed;
+                            // An anchor point releases on its own once the player is within 24
+                            // pixels of it.
+                            if (hit is GrappleHookPoint && Vector2.Distance(new Vector2(Position.X, Position.Y - 10), player.Position) <= 24f) {
+                                state = 0;
+                            }
+                        } else {
+                            if (hitGlider != null) {
+                                Position = hitGlider.Position + speed;
+                                if ((MInput.Mouse.CheckRightButton || WeaponryAPIModule.Settings.RightClickAlternative)) {
+                                    // Right click moves the player 20 * DeltaTime of the way
+                                    // toward the hook each frame, about a third at 60 fps. The
+                                    // step is clamped to 1 so it never overshoots.
+                                    Vector2 val = Vector2.Lerp(player.Position, Position, MathHelper.Clamp(20f * Engine.DeltaTime, 0f, 1f)) - player.Position;
+                                    player.MoveH(val.X);
+                                    player.MoveV(val.Y);
+                                }
+                            } else if (hitWarp != null) {
+                                if (MInput.Mouse.CheckRightButton || WeaponryAPIModule.Settings.RightClickAlternative)
+                                    hitWarp.Position = Vector2.Lerp(hitWarp.Position, player.Position, MathHelper.Clamp(8f * Engine.DeltaTime, 0f, 1f));
+                                Position = hitWarp.Position + speed;
+                            } else if (buffered) {
+                                if ((MInput.Mouse.CheckRightButton || WeaponryAPIModule.Settings.RightClickAlternative)) {
+                                    Vector2 val = Vector2.Lerp(player.Position, Position, MathHelper.Clamp(20f * Engine.DeltaTime, 0f, 1f)) - player.Position;
+                                    player.MoveH(val.X);
+                                    player.MoveV(val.Y);
+                                }
+                            }
+                            // The hook releases once the player reaches it. The point is measured
+                            // 10 pixels above the hook to line up with the player's feet.
+                            if (Vector2.Distance(new Vector2(Position.X, Position.Y - 10), player.Position) <= 8f) {
+                                state = 0;
+                            }
+                        }
+                        if (!(MInput.Mouse.CheckLeftButton || WeaponryAPIModule.Settings.LeftClickAlternative || MelbeRelModule.Settings.GrappleUseToggle) || (MInput.Mouse.PressedLeftButton || WeaponryAPIModule.Settings.LeftClickAlternative.Pressed) && MelbeRelModule.Settings.GrappleUseToggle) {
+                            // Jumping on release boosts horizontal speed by 20% per 60 fps frame.
+                            if (Input.Jump && player != null) {
+                                player.Speed.X *= 0.2f * Engine.DeltaTime * 60f + 1f;
+                            }
+
+                            state = 0;
+                            if (Math.Abs(player.Speed.X) > 20f)
+                                player.Speed.X *= 0.1f * Engine.DeltaTime * 60f + 1f;
+                        }
+
+                        if (player.Speed.Y > 0.0f) {
+                            // While falling, horizontal speed is nudged a little in its current
+                            // direction to keep the swing going.
+                            player.Speed.X += (float)Math.Sign(player.Speed.X) * 0.1f;
+                        }
+
+                        if ((MInput.Mouse.CheckRightButton || WeaponryAPIModule.Settings.RightClickAlternative) && hit != null) {
+                            // Reeling in shortens the rope by 4 pixels per 60 fps frame. It stops
+                            // at 1, so it never reaches zero or below.
+                            maxDistance -= 4 * Engine.DeltaTime * 60f;
+                            if (maxDistance < 1f) maxDistance = 1f; 
+                        }
+                        Vector2 normDistance = player.Position - Position;  
+                        float dist = normDistance.Length();
+                        // An enemy closer than 28 pixels takes 10 melee damage while right click
+                        // is held, and then the hook detaches.
+                        if (dist < 28 && hitGlider is Enemy enemy && (MInput.Mouse.CheckRightButton || WeaponryAPIModule.Settings.RightClickAlternative)) {
+                            enemy.Damage(this, 10, WeaponryAPI.Enemy.DamageType.Melee);
+                            state = 0;
+                        }
+                        // The rope acts only when stretched. The player is pushed back toward the
+                        // hook and then damped by about 3% per frame. A player nearly at rest who
+                        // holds right click gets the stronger pull of 100.
+                        if (dist > maxDistance) {
+                            Vector2 val2 = Calc.SafeNormalize(normDistance);
+                            if (Math.Abs(player.Speed.X) + Math.Abs(player.Speed.Y) < 6f && (MInput.Mouse.CheckRightButton || WeaponryAPIModule.Settings.RightClickAlternative)) {
+                                player.Speed -= val2 * 100f * Engine.DeltaTime * 60f;
+                            } else {
+                                player.Speed -= val2 * 40f * Engine.DeltaTime * 60f;
+                            }
+                            player.Speed /= 0.03f * Engine.DeltaTime * 60f + 1f;
+                        }
+                        // At minimum length and close range the hook releases. This does not apply
+                        // to enemies, which are released by the strike instead.
+                        if (maxDistance < 1f && dist < 20f && hitGlider is not Enemy) {
+                            state = 0;
+                            if (Math.Abs(player.Speed.X) > 20f)
+                                player.Speed.X *= 0.1f * Engine.DeltaTime * 60f + 1f;
+                        }
+                    }
+                    // Targets that have left the scene are dropped, and the hook returns once none
+                    // are left. The surrounding try swallows any errors so the coroutine keeps
+                    // running.
+                    if (hit != null && !Scene.Entities.Contains(hit))
+                        hit = null;
+                    if (hitGlider != null && !Scene.Entities.Contains(hitGlider))
+                        hitGlider = null;
+                    if (hitWarp != null && !Scene.Entities.Contains(hitWarp))
+                        hitWarp = null;
+                    if (hitGoal != null && !Scene.Entities.Contains(hitGoal))
+                        hitGoal = null;
+                    if (hit == null && hitGlider == null && hitWarp == null && hitGoal == null) {
+                        state = 0;
+                    }
+                }
+            } catch {}
+            yield return null;
+        }
+    }
+    public override void Render() {
+        Player player = Scene.Tracker.GetEntity<Player>();
+        if (player != null) {
+            if (state != 0) {
+                // An inactive tool is put back to held when it is drawn. This keeps a stale rope
+                // from staying attached.
+                if (!Active) {
+                    state = 0;
+                }
+                if (player != null) {
+                    // Four black lines offset by 1 pixel draw an outline around the white rope in
+                    // the middle.
+                    Draw.Line(new Vector2(Position.X, Position.Y + 1f), new Vector2(player.Position.X, player.Position.Y - 6f), Color.Black);
+                    Draw.Line(new Vector2(Position.X, Position.Y - 1), new Vector2(player.Position.X, player.Position.Y - 8f), Color.Black);
+                    Draw.Line(new Vector2(Position.X + 1f, Position.Y), new Vector2(player.Position.X + 1f, player.Position.Y - 7f), Color.Black);
+                    Draw.Line(new Vector2(Position.X - 1, Position.Y), new Vector2(player.Position.X - 1f, player.Position.Y - 7f), Color.Black);
+                    Draw.Line(Position, new Vector2(player.Position.X, player.Position.Y - 7f), Color.White);
+                }
+            }
+            if (Active) {
+                if (state == 0) {
+                    sprite.Scale.X = 0.75f;
+                    sprite.Scale.Y = 0.75f;
+                } else {
+                    sprite.Scale.X = 1f;
+                    sprite.Scale.Y = 1f;
+                }
+                sprite.Position = Position;
+                sprite.Position.Y += 3;
+                // When held, the sprite is moved 3 pixels toward the direction the player faces.
+                if (state == 0) {
+                    if (player.Facing == Facings.Right) {
+                        sprite.Position.X += 3;
+                    } else {
+                        sprite.Position.X -= 3;
+                    }
+                }
+                sprite.DrawOutline();
+                sprite.Render();
+            }
+        }
+    }
+}

@@ -1,0 +1,319 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using Celeste.Mod.Entities;
+using Microsoft.Xna.Framework;
+using Monocle;
+using Microsoft.Xna.Framework.Input;
+
+namespace Celeste.Mod.MelbeRel.Entities;
+
+/// <summary>
+/// Half-turn platform with springy motion: grab toggles between rest and 180 degrees, with a launch
+/// based on the side the player stands on.
+/// </summary>
+[CustomEntity("MelbeRel/spinningPlatformHalfturn_Ver3")]
+public class SpinningPlatformHalfturn_Ver3 : Entity
+{
+    private Sprite sprite;
+    private Sprite bgsprite;
+    private Sprite arrowspriteA;
+    private Sprite arrowspriteB;
+
+    private bool state;
+    private bool upsideDown;
+    private bool hiis;
+    private string hueA;
+    private string hueB;
+    private string spriteA;
+    private string spriteB;
+
+    private float target = 0f;
+    private float rotateSpeed = 0f;
+
+    private bool interacted = false;
+
+    public SpinningPlatformHalfturn_Ver3(EntityData data, Vector2 offset)
+        : base(data.Position + offset)
+    {
+        this.state = data.Bool("state");
+        this.upsideDown = data.Bool("upsideDown");
+        this.hiis = data.Bool("hueIgnoresInitState");
+
+        // When hueIgnoresInitState is off or the platform starts unset, the hues are swapped, so
+        // hueA, shown while unset, reads the map's hueB.
+        if (this.state && this.hiis)
+        {
+            this.hueA = data.String("hueA", "#ffffff");
+            this.hueB = data.String("hueB", "#ffffff");
+        }
+        else
+        {
+            this.hueA = data.String("hueB", "#ffffff");
+            this.hueB = data.String("hueA", "#ffffff");
+        }
+
+        this.spriteA = data.String("sprite", "dh_spinningPlatform");
+        this.spriteB = data.String("bgSprite", "dh_spinningPlatformHalfturnBack");
+
+        this.sprite = GFX.SpriteBank.Create(spriteA);
+        this.bgsprite = GFX.SpriteBank.Create(spriteB);
+        this.arrowspriteA = GFX.SpriteBank.Create("dh_spinningPlatformArrows");
+        this.arrowspriteB = GFX.SpriteBank.Create("dh_spinningPlatformArrows");
+
+        this.Add(this.sprite);
+
+        if (this.upsideDown)
+        {
+            // 48 pixels wide, centred on the origin, reaching above the origin when upside down
+            // and below it otherwise.
+            this.Collider = new Hitbox(48f, 24f, -24f, -24f);
+        }
+        else
+        {
+            this.Collider = new Hitbox(48f, 24f, -24f, 0f);
+        }
+
+        Add(new Coroutine(RunLoop()));
+    }
+
+    IEnumerator RunLoop()
+    {
+        while (true)
+        {
+            if (Input.Grab.Pressed)
+            {
+                // Clears leftover momentum so each toggle's swing starts from rest and crosses the
+                // launch threshold in a predictable direction.
+                this.rotateSpeed = 0f;
+                this.state = !this.state;
+                this.interacted = false;
+
+                if (this.state)
+                {
+                    Audio.Play("event:/game/05_mirror_temple/button_depress", this.Position);
+                }
+                else
+                {
+                    Audio.Play("event:/game/05_mirror_temple/button_return", this.Position);
+                }
+            }
+
+            if (!this.state)
+            {
+                target = 0;
+            }
+            else
+            {
+                if (this.upsideDown)
+                {
+                    target = MathHelper.ToRadians(-180f);
+                }
+                else
+                {
+                    target = MathHelper.ToRadians(180f);
+                }
+            }
+
+            // Spring with damping: the speed gains the remaining angle over 4.5 and is then
+            // divided by 1.6. From rest toward 180 degrees at 60 fps: 3.142/4.5 = 0.698, then
+            // 0.698/1.6 = 0.436 on the first frame.
+            rotateSpeed += (target - this.sprite.Rotation) / 4.5f * Engine.DeltaTime * 60f;
+            // The damping is a fixed division per frame, so unlike the acceleration it does not
+            // scale with frame time.
+            rotateSpeed /= 1.6f;
+            this.sprite.Rotation += rotateSpeed * Engine.DeltaTime * 60f;
+
+            Player player = Scene.Tracker.GetEntity<Player>();
+            if (player != null && player.CollideCheck(this))
+            {
+                if (!upsideDown)
+                {
+                    // Launch only during a fast swing; a slow drift or overshoot within 0.3 does
+                    // nothing.
+                    if (rotateSpeed < -0.3f && !this.interacted)
+                    {
+                        // The half rising during this swing throws the player upward; the other
+                        // half sends them sideways in state 7.
+                        if (player.Position.X > this.Position.X)
+                        {
+                            player.StateMachine.State = 0;
+                            player.Speed.Y = -400f;
+                            player.Speed.X *= 1.2f;
+                            player.RefillDash();
+                        }
+                        else
+                        {
+                            player.StateMachine.State = 7;
+                            player.Speed.Y = -140f;
+                            player.Speed.X = 390f;
+                            player.RefillDash();
+                        }
+                        // Set after either branch so only one launch happens per toggle, until the
+                        // next grab press clears it.
+                        this.interacted = true;
+                        Celeste.Freeze(0.04f);
+                        Audio.Play("event:/game/03_resort/door_wood_open", this.Position);
+                    }
+
+                    if (rotateSpeed > 0.3f && !this.interacted)
+                    {
+                        if (player.Position.X < this.Position.X)
+                        {
+                            player.StateMachine.State = 0;
+                            player.Speed.Y = -400f;
+                            player.Speed.X *= 1.2f;
+                            player.RefillDash();
+                        }
+                        else
+                        {
+                            player.StateMachine.State = 7;
+                            player.Speed.Y = -140f;
+                            // Swinging the other way mirrors the sideways push to the left.
+                            player.Speed.X = -390f;
+                            player.RefillDash();
+                        }
+                        this.interacted = true;
+                        Celeste.Freeze(0.04f);
+                        Audio.Play("event:/game/03_resort/door_wood_open", this.Position);
+                    }
+                }
+                else
+                {
+                    // Upside down, the rising half instead pushes the player down at 400.
+                    if (rotateSpeed < -0.3f && !this.interacted)
+                    {
+                        if (player.Position.X > this.Position.X)
+                        {
+                            player.StateMachine.State = 7;
+                            player.Speed.Y = -140f;
+                            player.Speed.X = -390f;
+                            player.RefillDash();
+                        }
+                        else
+                        {
+                            player.StateMachine.State = 0;
+                            player.Speed.Y = 400f;
+                            player.RefillDash();
+                        }
+                        this.interacted = true;
+                        Celeste.Freeze(0.04f);
+                        Audio.Play("event:/game/03_resort/door_wood_open", this.Position);
+                    }
+
+                    if (rotateSpeed > 0.3f && !this.interacted)
+                    {
+                        if (player.Position.X < this.Position.X)
+                        {
+                            player.StateMachine.State = 7;
+                            player.Speed.Y = -140f;
+                            player.Speed.X = 390f;
+                            player.RefillDash();
+                        }
+                        else
+                        {
+                            player.StateMachine.State = 0;
+                            player.Speed.Y = 400f;
+                            player.RefillDash();
+                        }
+                        this.interacted = true;
+                        Celeste.Freeze(0.04f);
+                        Audio.Play("event:/game/03_resort/door_wood_open", this.Position);
+                    }
+                }
+            }
+            yield return null;
+        }
+    }
+
+    /// <summary>
+    /// Reads the first six hex digits after an optional '#'; shorter strings throw and extra digits
+    /// are ignored.
+    /// </summary>
+    public static Color ColorFromHex(string hex)
+    {
+        if (hex.StartsWith("#")) hex = hex.Substring(1);
+        byte r = Convert.ToByte(hex.Substring(0, 2), 16);
+        byte g = Convert.ToByte(hex.Substring(2, 2), 16);
+        byte b = Convert.ToByte(hex.Substring(4, 2), 16);
+        return new Color(r, g, b);
+    }
+
+    public override void Render()
+    {
+        // Arrow rotations are reset every frame because the state branches below add to them.
+        if (!this.upsideDown)
+        {
+            this.bgsprite.Rotation = MathHelper.ToRadians(180f);
+            this.arrowspriteA.Rotation = MathHelper.ToRadians(0f);
+            this.arrowspriteB.Rotation = MathHelper.ToRadians(0f);
+        }
+        else
+        {
+            this.arrowspriteA.Rotation = MathHelper.ToRadians(180f);
+            this.arrowspriteB.Rotation = MathHelper.ToRadians(180f);
+        }
+        this.bgsprite.RenderPosition = this.Position;
+
+        if (!state)
+        {
+            this.bgsprite.Color = ColorFromHex(this.hueA);
+            this.sprite.Color = ColorFromHex(this.hueA);
+            this.arrowspriteA.Color = ColorFromHex(this.hueA) * 0.3f;
+            this.arrowspriteB.Color = ColorFromHex(this.hueA) * 0.3f;
+            // Unset, arrow B turns a quarter turn; set, arrow A turns. Each points toward the
+            // swing that will happen next.
+            if (this.upsideDown)
+            {
+                this.arrowspriteB.Rotation += MathHelper.ToRadians(90f);
+            }
+            else
+            {
+                this.arrowspriteB.Rotation += MathHelper.ToRadians(-90f);
+            }
+        }
+        else
+        {
+            this.bgsprite.Color = ColorFromHex(this.hueB);
+            this.sprite.Color = ColorFromHex(this.hueB);
+            this.arrowspriteA.Color = ColorFromHex(this.hueB) * 0.3f;
+            this.arrowspriteB.Color = ColorFromHex(this.hueB) * 0.3f;
+
+            if (this.upsideDown)
+            {
+                this.arrowspriteA.Rotation += MathHelper.ToRadians(-90f);
+            }
+            else
+            {
+                this.arrowspriteA.Rotation += MathHelper.ToRadians(90f);
+            }
+        }
+
+        bgsprite.Render();
+
+        this.sprite.RenderPosition = this.Position;
+        this.sprite.Render();
+
+        // The two arrows sit 14 pixels either side of centre, on the same side of the platform as
+        // the hitbox.
+        if (this.upsideDown)
+        {
+            this.arrowspriteA.RenderPosition = new Vector2(this.Position.X - 14, this.Position.Y - 14);
+        }
+        else
+        {
+            this.arrowspriteA.RenderPosition = new Vector2(this.Position.X - 14, this.Position.Y + 14);
+        }
+        this.arrowspriteA.Render();
+
+        if (this.upsideDown)
+        {
+            this.arrowspriteB.RenderPosition = new Vector2(this.Position.X + 14, this.Position.Y - 14);
+        }
+        else
+        {
+            this.arrowspriteB.RenderPosition = new Vector2(this.Position.X + 14, this.Position.Y + 14);
+        }
+        this.arrowspriteB.Render();
+    }
+}
