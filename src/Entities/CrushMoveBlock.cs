@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Celeste.Mod.MelbeRel;
 using Celeste.Mod.MelbeRel.Entities;
 using Celeste.Mod.Entities;
-using Celeste.Mod.Triggers;
 using FMOD.Studio;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;

@@ -1,7 +1,6 @@
 using Monocle;
 using Microsoft.Xna.Framework;
 using Celeste.Mod.WeaponryAPI;
-using Celeste.Mod.Core;
 using Celeste.Mod.Entities;
 
 

@@ -7,12 +7,10 @@ using Monocle;
 using Microsoft.Xna.Framework;
 using Celeste.Mod.Entities;
 using Celeste.Mod.MelbeRel;
-using MonoMod.Cil;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework.Graphics;
 using Celeste.Mod.WeaponryAPI.Entities;
 using Celeste.Mod.WeaponryAPI;
-using Celeste.Mod.WeaponryAPI.Components;
 
 namespace Celeste.Mod.MelbeRel.Entities;
 

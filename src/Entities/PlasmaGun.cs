@@ -6,7 +6,6 @@ using Celeste.Mod;
 using Celeste.Mod.Entities;
 using Celeste.Mod.WeaponryAPI;
 using Celeste.Mod.WeaponryAPI.Entities;
-using Celeste.Mod.WeaponryAPI.Helpers;
 using Monocle;
 using Microsoft.Xna.Framework;
 

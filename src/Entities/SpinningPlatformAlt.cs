@@ -4,8 +4,6 @@ using Microsoft.Xna.Framework;
 using Celeste;
 using Monocle;
 using Celeste.Mod.Entities;
-using Celeste.Mod.MelbeRel.Utils;
-using MonoMod.ModInterop;
 
 namespace Celeste.Mod.MelbeRel.Entities; 
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections;
 using Microsoft.Xna.Framework;
-using MonoMod.Utils;
 using Celeste;
 using Monocle;
 using Celeste.Mod.Entities;

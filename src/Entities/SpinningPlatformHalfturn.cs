@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Celeste.Mod.Entities;
 using Microsoft.Xna.Framework;
 using Monocle;
-using MonoMod.ModInterop;
 
 namespace Celeste.Mod.MelbeRel.Entities;
 

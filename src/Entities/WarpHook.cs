@@ -3,7 +3,6 @@ using Celeste.Mod;
 using Celeste.Mod.Entities;
 using Celeste.Mod.WeaponryAPI;
 using Celeste.Mod.WeaponryAPI.Entities;
-using Celeste.Mod.WeaponryAPI.Helpers;
 using Microsoft.Xna.Framework;
 using Monocle;
 

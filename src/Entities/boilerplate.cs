@@ -6,10 +6,7 @@ using Celeste.Mod.Entities;
 using Celeste.Mod.MelbeRel;
 using Microsoft.Xna.Framework;
 using Monocle;
-using MonoMod.ModInterop;
-using IL.Celeste;
 using Microsoft.Xna.Framework.Content;
-using Celeste.Editor;
 using Celeste.Mod.WeaponryAPI;
 
 namespace Celeste.Mod.MelbeRel.Entities {

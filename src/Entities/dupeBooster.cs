@@ -260,7 +260,7 @@ public class DupeBooster : Entity {
         Vector2 position = sprite.Position;
         // The sprite is drawn at a floored position so the outline stays pixel-aligned, then its
         // subpixel position is restored.
-        sprite.Position = position.Floor();
+        sprite.Position = Calc.Floor(position);
         if (sprite.CurrentAnimationID != "pop" && sprite.Visible) {
             sprite.DrawOutline();
         }

@@ -7,7 +7,6 @@ using Celeste;
 using Celeste.Mod;
 using Celeste.Mod.Entities;
 using Celeste.Mod.MelbeRel;
-using static On.Celeste.PlayerSprite;
 
 namespace Celeste.Mod.MelbeRel.Entities {
     [CustomEntity("MelbeRel/radialForce")]

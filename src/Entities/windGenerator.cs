@@ -8,10 +8,7 @@ using Celeste.Mod.MelbeRel;
 using Celeste.Mod.MelbeRel.Entities;
 using Microsoft.Xna.Framework;
 using Monocle;
-using MonoMod.ModInterop;
-using IL.Celeste;
 using Microsoft.Xna.Framework.Content;
-using Celeste.Editor;
 using FMOD.Studio;
 
 namespace Celeste.Mod.MelbeRel.Entities {
