@@ -65,7 +65,7 @@ public class CrushMoveBlock : Entity
         }
         else
         {
-            Logger.Log(LogLevel.Verbose, "ERROR", $"[MelbeRel] No valid version found for MelbeRel Version {version}. RadialForce failed to spawn.");
+            Logger.Log(LogLevel.Verbose, "ERROR", $"[MelbeRel] No valid version found for MelbeRel Version {version}. CrushMoveBlock failed to spawn.");
         }
 
         // Removal happens on both paths, so the placeholder never stays in the scene.

@@ -12,6 +12,7 @@ namespace Celeste.Mod.MelbeRel.Entities;
 /// Decorative entity: the position and each node carry a glow, and Render joins them in order as a
 /// chain of glowing segments.
 /// </summary>
+[CustomEntity("MelbeRel/warpHook")]
 public class WarpHook : Entity
 {
     private Vector2[] nodes;

@@ -54,8 +54,7 @@ namespace Celeste.Mod.MelbeRel.Entities
             }
             else
             {
-                // The message says RadialForce although this spawner makes StaminaGate_Ver1.
-                Logger.Log(LogLevel.Error, "MelbeRel", $"[MelbeRel] No valid version found for MelbeRel Version {version}. RadialForce failed to spawn.");
+                Logger.Log(LogLevel.Error, "MelbeRel", $"[MelbeRel] No valid version found for MelbeRel Version {version}. StaminaGate failed to spawn.");
             }
 
             // This spawner only places the versioned entity and removes itself in the same frame.

@@ -33,12 +33,17 @@ namespace Monocle
             TimeRate = 1f;
         }
 
-        /// <summary>Host call: runs one frame through the game's Update.</summary>
+        /// <summary>Host call: runs one frame, the game's Update then its Draw.</summary>
         public void Step()
         {
             totalTime += TargetElapsedTime;
-            Update(new GameTime(totalTime, TargetElapsedTime));
+            GameTime gameTime = new GameTime(totalTime, TargetElapsedTime);
+            Update(gameTime);
+            Draw(gameTime);
         }
+
+        /// <summary>Renders the scene's entities; what they draw goes nowhere.</summary>
+        protected virtual void Draw(GameTime gameTime) => Scene?.Entities.Render();
 
         protected virtual void Update(GameTime gameTime)
         {

@@ -32,6 +32,7 @@ namespace Celeste.Mod.WeaponryAPI
         /// <summary>The index of the weapon in the player's hands, -1 for none.</summary>
         public int heldIndex = -1;
         public Weapon held;
+        private WeaponWrapper heldWrapper;
 
         public WeaponryAPIModule()
         {
@@ -47,6 +48,7 @@ namespace Celeste.Mod.WeaponryAPI
         {
             On.Celeste.Celeste.Update -= Celeste_Update;
             WeaponRegistry.Weapons.Clear();
+            held = null;
         }
 
         private void Celeste_Update(On.Celeste.Celeste.orig_Update orig, Celeste self, GameTime gameTime)
@@ -67,12 +69,12 @@ namespace Celeste.Mod.WeaponryAPI
             heldIndex = heldIndex + 1 < WeaponRegistry.Weapons.Count ? heldIndex + 1 : -1;
             if (heldIndex < 0)
                 return;
-            WeaponWrapper wrapper = WeaponRegistry.Weapons[heldIndex];
-            held = (Weapon)Activator.CreateInstance(wrapper.Type, new EntityData { Position = player.Position }, Vector2.Zero);
+            heldWrapper = WeaponRegistry.Weapons[heldIndex];
+            held = (Weapon)Activator.CreateInstance(heldWrapper.Type, new EntityData { Position = player.Position }, Vector2.Zero);
             level.Add(held);
         }
 
-        public static WeaponWrapper HeldWrapper => Instance?.held?.Scene == null ? null : WeaponRegistry.Weapons[Instance.heldIndex];
+        public static WeaponWrapper HeldWrapper => Instance?.held?.Scene == null ? null : Instance.heldWrapper;
     }
 
     public class WeaponWrapper

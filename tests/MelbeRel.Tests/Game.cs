@@ -74,12 +74,13 @@ public sealed class Game : IDisposable
 
     public void Dispose()
     {
-        Everest.Loader.UnloadAll();
         MInput.Mouse.LeftHeld = MInput.Mouse.RightHeld = false;
         MInput.Mouse.Position = Vector2.Zero;
         Input.Grab.Held = Input.Jump.Held = false;
         Input.MoveX.Value = Input.MoveY.Value = 0;
+        Monocle.Engine.Scene = null;
         Engine.Step();
+        Everest.Loader.UnloadAll();
         Logger.Output = Console.Out;
     }
 }
