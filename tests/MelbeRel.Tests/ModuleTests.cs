@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Celeste;
 using Celeste.Mod;
@@ -5,6 +6,8 @@ using Celeste.Mod.MelbeRel;
 using Celeste.Mod.MelbeRel.Entities;
 using Celeste.Mod.WeaponryAPI;
 using Microsoft.Xna.Framework;
+using Monocle;
+using SDL2;
 using Xunit;
 
 namespace MelbeRel.Tests;
@@ -40,5 +43,57 @@ public class ModuleTests
         game.Load(new Vector2(100f, 100f));
 
         Assert.True(MelbeRelModule.FPSOverride);
+    }
+
+    static bool Borderless() => (SDL.SDL_GetWindowFlags(Engine.Instance.Window.Handle) & (uint)SDL.SDL_WindowFlags.SDL_WINDOW_BORDERLESS) != 0;
+
+    // The window starts in the state the setting does not want, so both rows must flip it.
+    static void SetBorderless(bool borderless) => SDL.SDL_SetWindowBordered(Engine.Instance.Window.Handle, borderless ? SDL.SDL_bool.SDL_FALSE : SDL.SDL_bool.SDL_TRUE);
+
+    static Game Start(bool on, bool decorations) => new Game(s =>
+    {
+        s.UnlockFPS = s.TitleStatus = s.EnableSpectator = on;
+        s.LevelFPS = 120;
+        s.MenuFPS = 90;
+        s.WindowTitle = "Melbe";
+        s.WindowDecorations = decorations;
+    });
+
+    [Theory]
+    [InlineData(true, 120, "Melbe | Playing: Test Area (a-01)", false)]
+    [InlineData(false, 60, "Melbe ", true)]
+    public void LevelLoadAppliesTheSettings(bool on, int fps, string title, bool decorations)
+    {
+        using Game game = Start(on, decorations);
+        SetBorderless(decorations);
+        MelbeRelModule.FPSOverride = true;
+
+        game.Load(new Vector2(100f, 100f));
+
+        Assert.Equal(TimeSpan.FromSeconds(1.0 / fps), Engine.Instance.TargetElapsedTime);
+        Assert.Equal(title, Engine.Instance.Window.Title);
+        Assert.Equal(!decorations, Borderless());
+        Assert.False(MelbeRelModule.FPSOverride);
+        Assert.Equal(on, game.Find<GranularTeleport>() != null);
+        Assert.Equal(new[] { "dh_grapple_preview", "dh_plasma_preview", "dh_spear_preview" },
+            WeaponRegistry.Weapons.Select(w => w.weaponPreview.SpriteID));
+    }
+
+    [Theory]
+    [InlineData(true, 90, "Melbe | In Menus", false)]
+    [InlineData(false, 60, "Melbe ", true)]
+    public void LevelExitAppliesTheMenuSettings(bool on, int fps, string title, bool decorations)
+    {
+        using Game game = Start(on, decorations);
+        game.Load(new Vector2(100f, 100f));
+        SetBorderless(decorations);
+        MelbeRelModule.FPSOverride = true;
+
+        game.Level.Exit();
+
+        Assert.Equal(TimeSpan.FromSeconds(1.0 / fps), Engine.Instance.TargetElapsedTime);
+        Assert.Equal(title, Engine.Instance.Window.Title);
+        Assert.Equal(!decorations, Borderless());
+        Assert.False(MelbeRelModule.FPSOverride);
     }
 }
