@@ -36,8 +36,6 @@ namespace Celeste
     {
         public Vector2 Position;
         public bool DisposeOnTransition = true;
-        public string EventName { get; private set; }
-        public bool Playing { get; private set; }
 
         public SoundSource() : base(false, false) { }
 
@@ -45,16 +43,10 @@ namespace Celeste
 
         public SoundSource Play(string path)
         {
-            EventName = path;
-            Playing = true;
             Audio.Play(path);
             return this;
         }
 
-        public SoundSource Stop()
-        {
-            Playing = false;
-            return this;
-        }
+        public SoundSource Stop() => this;
     }
 }

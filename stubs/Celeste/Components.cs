@@ -67,13 +67,6 @@ namespace Monocle
             enumerators.Clear();
             enumerators.Push(functionCall);
         }
-
-        public void Cancel()
-        {
-            Active = false;
-            Finished = true;
-            enumerators.Clear();
-        }
     }
 
     public class Alarm : Component

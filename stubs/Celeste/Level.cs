@@ -78,9 +78,6 @@ namespace Celeste
         {
             Viewport = new Viewport(0, 0, width, height);
         }
-
-        public float X { get => Position.X; set => Position.X = value; }
-        public float Y { get => Position.Y; set => Position.Y = value; }
     }
 
     public class ParticleSystem

@@ -206,12 +206,6 @@ namespace Monocle
 
         public float X { get => Position.X; set => Position.X = value; }
         public float Y { get => Position.Y; set => Position.Y = value; }
-        public float Width => collider?.Width ?? 0f;
-        public float Height => collider?.Height ?? 0f;
-        public float Left => collider == null ? X : Position.X + collider.Left;
-        public float Right => collider == null ? X : Position.X + collider.Right;
-        public float Top => collider == null ? Y : Position.Y + collider.Top;
-        public float Bottom => collider == null ? Y : Position.Y + collider.Bottom;
         public Vector2 Center => collider == null ? Position : Position + collider.Center;
 
         public virtual void Added(Scene scene)

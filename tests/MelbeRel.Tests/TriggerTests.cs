@@ -22,7 +22,7 @@ public class TriggerTests
         game.Step(60);
         Assert.Equal(new Vector2(160f, 90f), player.Position);
         Assert.False(player.Active);
-        Assert.True(game.Level.Camera.X > 100f);
+        Assert.True(game.Level.Camera.Position.X > 100f);
 
         Input.MoveX.Value = 0;
         game.Step(120);
@@ -61,10 +61,10 @@ public class TriggerTests
         game.Player.Speed = new Vector2(120f, 0f);
 
         game.Step();
-        Assert.InRange(game.Level.Camera.Y, 1f, 179f);
+        Assert.InRange(game.Level.Camera.Position.Y, 1f, 179f);
 
         game.Step(240);
-        Assert.InRange(game.Level.Camera.X + 160f - game.Player.X, 0.5f, 10f);
+        Assert.InRange(game.Level.Camera.Position.X + 160f - game.Player.X, 0.5f, 10f);
     }
 
     [Theory]
