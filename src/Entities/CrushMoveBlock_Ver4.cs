@@ -20,7 +20,8 @@ public class CrushMoveBlock_Ver4 : Solid
 
     private DashCollisionResults OnDashed(Player player, Vector2 dashDirection)
     {
-        if (!moving) {
+        if (!moving)
+        {
             direction = dashDirection;
             moving = true;
         }
@@ -30,7 +31,8 @@ public class CrushMoveBlock_Ver4 : Solid
     public override void Update()
     {
         base.Update();
-        if (moving) {
+        if (moving)
+        {
             bool stoppedH = MoveHCollideSolids(direction.X * 240f * Engine.DeltaTime, false);
             bool stoppedV = MoveVCollideSolids(direction.Y * 240f * Engine.DeltaTime, false);
             if (stoppedH || stoppedV)
