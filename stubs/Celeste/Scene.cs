@@ -49,8 +49,6 @@ namespace Monocle
 
         internal EntityList(Scene scene) => this.scene = scene;
 
-        public int Count => entities.Count;
-
         public void Add(Entity entity)
         {
             if (!toAdd.Contains(entity) && !entities.Contains(entity))
@@ -138,11 +136,9 @@ namespace Monocle
     {
         private static int next;
         public readonly int Value;
-        public readonly string Name;
 
         public BitTag(string name)
         {
-            Name = name;
             Value = 1 << next++;
         }
 
@@ -253,8 +249,6 @@ namespace Monocle
             if (components.Remove(component))
                 component.Removed(this);
         }
-
-        public T Get<T>() where T : Component => components.OfType<T>().FirstOrDefault();
 
         public void RemoveSelf() => Scene?.Remove(this);
 
