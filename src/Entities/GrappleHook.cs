@@ -395,7 +395,7 @@ public class GrappleHook : Weapon {
                         }
                         // At minimum length and close range the hook releases. This does not apply
                         // to enemies, which are released by the strike instead.
-                        if (maxDistance < 1f && dist < 20f && hitGlider is not Enemy) {
+                        if (maxDistance <= 1f && dist < 20f && hitGlider is not Enemy) {
                             state = 0;
                             if (Math.Abs(player.Speed.X) > 20f)
                                 player.Speed.X *= 0.1f * Engine.DeltaTime * 60f + 1f;

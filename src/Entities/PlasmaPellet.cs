@@ -83,7 +83,7 @@ public class PlasmaPellet : Entity
         // instead of 7.5, so it is less likely to skip past thin walls and hitboxes.
         for(int i = 0; i < 3; i++) {
             (Scene as Level).ParticlesBG.Emit(P_Trail, Position);
-            Position += Speed * Engine.DeltaTime;
+            Position += Speed * Engine.DeltaTime / 3f;
 
             // Each block below takes the nearest object of one type by squared distance and then
             // tests a real overlap only with that one.

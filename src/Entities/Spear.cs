@@ -202,7 +202,6 @@ public class Spear : Weapon
                         }
 
                         locked = false;
-                        yield return null;
                     }
                 }
             }

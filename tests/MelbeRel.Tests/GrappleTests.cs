@@ -54,6 +54,19 @@ public class GrappleTests
     }
 
     [Fact]
+    public void ReeledInToMinimumLengthTheHookLetsGo()
+    {
+        using Game game = new Game();
+        game.Load(Spawn, solids: new[] { new Rectangle(160, 60, 20, 60) });
+        GrappleHook hook = Fire(game);
+        Assert.False(InHand(game, hook));
+
+        MInput.Mouse.RightHeld = true;
+        game.Step(40);
+        Assert.True(InHand(game, hook));
+    }
+
+    [Fact]
     public void RightClickNearALatchedEnemyStrikesItAndLetsGo()
     {
         using Game game = new Game();

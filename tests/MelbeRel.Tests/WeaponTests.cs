@@ -42,10 +42,14 @@ public class WeaponTests
         MInput.Mouse.LeftHeld = true;
 
         game.Step();
-        Assert.Equal(new Vector2(450f, 0f), game.Find<PlasmaPellet>().Speed);
+        PlasmaPellet pellet = game.Find<PlasmaPellet>();
+        Assert.Equal(new Vector2(450f, 0f), pellet.Speed);
         Assert.Equal(new Vector2(-90f, 0f), game.Player.Speed);
+        float x = pellet.X;
+        game.Step();
+        Assert.Equal(x + 7.5f, pellet.X, 3);
 
-        game.Step(11);
+        game.Step(10);
         Assert.Equal(1, Shots());
         game.Step(3);
         Assert.Equal(2, Shots());
@@ -180,6 +184,28 @@ public class WeaponTests
         game.Player.Speed = new Vector2(0f, 200f);
         game.Step(5);
         Assert.True(game.Player.Y > held.Y + 10f);
+    }
+
+    [Fact]
+    public void ReleasingALodgeThrowsNothingAndTheNextHoldSlowsTimeAndThrows()
+    {
+        using Game game = new Game();
+        game.Load(Spawn, solids: new[] { Wall });
+        Spear spear = AimSpear(game);
+        MInput.Mouse.RightHeld = true;
+        game.Step(20);
+        MInput.Mouse.RightHeld = false;
+        game.Step();
+        Assert.DoesNotContain("event:/melberel_spear", Audio.Played);
+
+        MInput.Mouse.Position = new Vector2(0f, 86f);
+        game.Step();
+        MInput.Mouse.RightHeld = true;
+        game.Step(30);
+        Assert.True(Engine.DeltaTime < Engine.RawDeltaTime);
+        MInput.Mouse.RightHeld = false;
+        game.Step(10);
+        Assert.True(spear.X < 40f);
     }
 
     [Fact]
