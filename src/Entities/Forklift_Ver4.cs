@@ -103,6 +103,9 @@ namespace Celeste.Mod.MelbeRel.Entities
             {
                 return;
             }
+            // Runs the placing coroutine alone: Solid's own Update would move the forklift a
+            // second time, by Speed * DeltaTime.
+            Get<Coroutine>()?.Update();
             // The player is forced to state 0 every frame so that riding overrides normal
             // movement.
             player.StateMachine.State = 0;
@@ -110,12 +113,10 @@ namespace Celeste.Mod.MelbeRel.Entities
             Speed.Y += 10 * Engine.DeltaTime;
             Speed.X += Input.MoveX * 4 * Engine.DeltaTime;
             bool xCol = MoveCheck(new Vector2(Speed.X, 0));
-            MoveHCollideSolids(Speed.X, false);
             if (xCol) Speed.X = 0f;
             // Damping: at 60 fps the speed is divided by about 1.042 per frame.
             Speed.X /= (2.5f * Engine.DeltaTime + 1);
             bool yCol = MoveCheck(new Vector2(0, Speed.Y));
-            MoveVCollideSolids(Speed.Y * Engine.DeltaTime, false);
             if (yCol) Speed.Y = 0f;
 
             if (Input.Jump.Pressed)

@@ -93,6 +93,7 @@ public class GrappleHook : Weapon {
                 bool flying = true;
                 float travel = 0f;
                 glider = null;
+                hitGoal = null;
                 while (flying) {
                     // Leaving the state during a cutscene does not end this inner loop. It stops
                     // only after a hit or once the travel limit is reached.

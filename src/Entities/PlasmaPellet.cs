@@ -80,8 +80,10 @@ public class PlasmaPellet : Entity
 
     public override void Update() {
         // Three sub-steps per frame: at 450 px/s and 60 fps the pellet moves 2.5 px per step
-        // instead of 7.5, so it is less likely to skip past thin walls and hitboxes.
-        for(int i = 0; i < 3; i++) {
+        // instead of 7.5, so it is less likely to skip past thin walls and hitboxes. The steps
+        // stop once the pellet has hit something.
+        bool removed = false;
+        for(int i = 0; i < 3 && !removed; i++) {
             (Scene as Level).ParticlesBG.Emit(P_Trail, Position);
             Position += Speed * Engine.DeltaTime / 3f;
 
@@ -92,6 +94,7 @@ public class PlasmaPellet : Entity
             if (enemyCol != null) {
                 enemyCol.Damage(this, 10, Enemy.DamageType.Generic, 1f);
                 RemoveSelf();
+                break;
             }
             if (CollideCheck<Solid>()) {
                 // The extra step pushes the pellet further into the solid, so it overlaps a dash
@@ -152,6 +155,7 @@ public class PlasmaPellet : Entity
                 catch {}
 
                 RemoveSelf();
+                removed = true;
             }
             // This and the blocks below run whether or not a solid was hit, so one frame can hit
             // both a wall and a nearby foe.
@@ -171,6 +175,7 @@ public class PlasmaPellet : Entity
                 if (closest != null && closestDistance < 300) {
                     closest.RemoveSelf();
                     RemoveSelf();
+                    break;
                 }
             }
             catch {}
@@ -188,6 +193,7 @@ public class PlasmaPellet : Entity
                 if (closest != null && CollideCheck(closest)) {
                     closest.GotBouncedOn(player);
                     RemoveSelf();
+                    break;
                 }
             }
             catch {}
@@ -209,6 +215,7 @@ public class PlasmaPellet : Entity
                 if (closest != null && CollideCheck(closest)) {
                     closest.Damage(this, 6f, Enemy.DamageType.Explosion, 0.1f);
                     RemoveSelf();
+                    break;
                 }
             }
             catch {}

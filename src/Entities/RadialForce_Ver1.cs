@@ -23,7 +23,7 @@ namespace Celeste.Mod.MelbeRel.Entities
             strength = data.Float("strength", 26f);
             size = data.Float("size", 60f);
             max = data.Float("maxStrength", 999f);
-            min = data.Float("minStrength", 999f);
+            min = data.Float("minStrength", 0f);
             Collider = new Hitbox(16, 16, -8, -8);
         }
 
@@ -47,7 +47,7 @@ namespace Celeste.Mod.MelbeRel.Entities
 
                     Vector2 holder = new Vector2(acceleration.X, acceleration.Y);
                     // The clamp applies max first and then min, so min wins if min is above max.
-                    // Both default to 999.
+                    // Max defaults to 999 and min to 0.
                     if (holder.LengthSquared() > (max * max))
                     {
                         holder = holder.SafeNormalize() * max;

@@ -54,6 +54,8 @@ public class SanabiTruck_Ver3 : Solid
             facesprite.Play("red_face");
             blue = false;
         }
+        // Added so their animations update; Render draws them itself.
+        Add(sprite, facesprite);
         Collider = new Hitbox(hb_w, hb_h, hb_x, hb_y);
         OnDashCollide = OnDashed;
         Add(new Coroutine(RunLoop(), true));
@@ -71,7 +73,7 @@ public class SanabiTruck_Ver3 : Solid
         }
         else
         {
-            Audio.Play("event:/melberel_sanabiTruckHit", Vector2.Zero);
+            Audio.Play("event:/melberel_sanabiTruckHit", Position);
             Celeste.Freeze(0.12f);
             player.StateMachine.State = Player.StLaunch;
             player.RefillDash();

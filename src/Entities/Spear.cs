@@ -220,7 +220,7 @@ public class Spear : Weapon
             }
 
             bool spearPlayerNull = player != null;
-            if (spearPlayerNull && (MInput.Mouse.ReleasedRightButton || WeaponryAPIModule.Settings.RightClickAlternative.Released) && player.Stamina > 0f){
+            if (spearPlayerNull && (MInput.Mouse.ReleasedRightButton || WeaponryAPIModule.Settings.RightClickAlternative.Released)){
                 if (awaitRMrelease2) {
                     awaitRMrelease2 = false;
                 }
@@ -229,11 +229,12 @@ public class Spear : Weapon
                     timemodifier.Multiplier = 1f;
 
                     // The release after recalling a thrown spear by pressing right click only
-                    // resets the flag and does not throw again.
+                    // resets the flag and does not throw again; with no stamina left nothing is
+                    // thrown.
                     if (awaitRMrelease) {
                         awaitRMrelease = false;
                     }
-                    else {
+                    else if (player.Stamina > 0f) {
                         Celeste.Freeze(0.04f);
 
                         thrown = true;
@@ -258,8 +259,9 @@ public class Spear : Weapon
                             
 
                             FinalBoss fb = CollideFirst<FinalBoss>(Position);
-                            // Touching the final boss flips the flight direction.
-                            if (fb != null) throw_ *= -1;
+                            // Touching the final boss flips the flight direction, once, while it
+                            // still heads into the boss.
+                            if (fb != null && Vector2.Dot(throw_, fb.Center - Position) > 0f) throw_ *= -1;
 
                             // The throw only ends when right click is pressed; striking a solid
                             // merely stops its movement.

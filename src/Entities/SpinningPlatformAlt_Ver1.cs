@@ -36,9 +36,9 @@ public class SpinningPlatformAlt_Ver1 : Entity
 		state = data.Bool("state", false);
 		upsideDown = data.Bool("upsideDown", false);
 		hiis = data.Bool("hueIgnoresInitState", false);
-		// Hues swap unless the platform starts on with hueIgnoresInitState, so the colour tracks
-		// the toggle relative to the start state.
-		if (state && hiis)
+		// Hues swap only when the platform starts on without hueIgnoresInitState, so it
+		// starts in hueA; with the option, hueA is always the colour of state false.
+		if (!state || hiis)
 		{
 			hueA = data.String("hueA", "#ffffff");
 			hueB = data.String("hueB", "#ffffff");

@@ -40,9 +40,9 @@ public class SpinningPlatformHalfturn_Ver3 : Entity
         this.upsideDown = data.Bool("upsideDown");
         this.hiis = data.Bool("hueIgnoresInitState");
 
-        // When hueIgnoresInitState is off or the platform starts unset, the hues are swapped, so
-        // hueA, shown while unset, reads the map's hueB.
-        if (this.state && this.hiis)
+        // Hues swap only when the platform starts on without hueIgnoresInitState, so it
+        // starts in hueA; with the option, hueA is always the colour of state false.
+        if (!this.state || this.hiis)
         {
             this.hueA = data.String("hueA", "#ffffff");
             this.hueB = data.String("hueB", "#ffffff");

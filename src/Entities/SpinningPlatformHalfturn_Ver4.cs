@@ -35,9 +35,9 @@ namespace Celeste.Mod.MelbeRel.Entities
             this.state = data.Bool("state", false);
             this.upsideDown = data.Bool("upsideDown", false);
             this.hiis = data.Bool("hueIgnoresInitState", false);
-            // Hues are swapped unless the entity starts in state true with hueIgnoresInitState
-            // set, so hueA is always the colour shown while state is false after the swap.
-            if (this.state && this.hiis)
+            // Hues swap only when the platform starts on without hueIgnoresInitState, so it
+            // starts in hueA; with the option, hueA is always the colour of state false.
+            if (!this.state || this.hiis)
             {
                 this.hueA = data.String("hueA", "#ffffff");
                 this.hueB = data.String("hueB", "#ffffff");

@@ -103,6 +103,13 @@ public class DupeBooster : Entity {
     }
 
     private void OnPlayer(Player player) {
+        // The player overlaps for several frames, so after a touch the booster can't be used
+        // for 0.45 s.
+        if (cannotUseTimer > 0f) {
+            return;
+        }
+        cannotUseTimer = 0.45f;
+
         // Each touch spends one use. With iterations at 0 or below the count goes negative, so it
         // never equals 0 again and the booster is never removed.
         iterations--;

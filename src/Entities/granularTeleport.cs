@@ -49,11 +49,11 @@ namespace Celeste.Mod.MelbeRel.Entities
                 }
 
                 player = level.Tracker.GetEntity<Player>();
+                frozenCameraPos = camera.Position;
 
                 if (player != null)
                 {
                     frozenPlayerPos = player.Position;
-                    frozenCameraPos = camera.Position;
 
                     // The player's offset from the camera is kept so that the player can be placed
                     // back at the same relative spot when spectating ends.

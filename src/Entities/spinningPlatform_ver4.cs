@@ -27,9 +27,9 @@ namespace Celeste.Mod.MelbeRel.Entities {
             state = data.Bool("state");
             upsideDown = data.Bool("upsideDown");
             hiis = data.Bool("hueIgnoresInitState");
-            // Only when the platform starts on and hiis is set do hueA and hueB keep their map
-            // meaning; otherwise they are swapped, so Render shows the map's hueB while off.
-            if (state && hiis) {
+            // Hues swap only when the platform starts on without hueIgnoresInitState, so it
+            // starts in hueA; with the option, hueA is always the colour of state false.
+            if (!state || hiis) {
                 hueA = data.String("hueA", "#ffffff");
                 hueB = data.String("hueB", "#ffffff");
             } else {

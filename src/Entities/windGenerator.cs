@@ -19,7 +19,7 @@ namespace Celeste.Mod.MelbeRel.Entities {
         public Vector2 boundMin;
         public Vector2 boundMax;
         public Vector2 windForce;
-        public static float playerBoost = 0f;
+        public float playerBoost = 0f;
         public int direction = 0;
 
         public ParticleType particles = new ParticleType(ParticleTypes.Dust)
@@ -36,7 +36,7 @@ namespace Celeste.Mod.MelbeRel.Entities {
             LifeMin = 0.3f,
             LifeMax = 0.5f,
 
-            Direction = -90,
+            Direction = Calc.ToRad(-90),
             DirectionRange = 0,
 
             FadeMode = ParticleType.FadeModes.Late,
@@ -106,11 +106,11 @@ namespace Celeste.Mod.MelbeRel.Entities {
                 if (p.Position.X > boundMin.X && p.Position.X < boundMax.X
                     && p.Position.Y > boundMin.Y && p.Position.Y < boundMax.Y)
                 {
-                    // playerBoost is static, so every wind generator in the scene shares it.
+                    // Each wind generator keeps its own playerBoost.
                     playerBoost = 2f;
-                    // Speed.X + Speed.Y is used as a cap: once the summed speed reaches -200 the
-                    // wind stops adding, which limits upward or leftward build-up.
-                    if (p.Speed.X + p.Speed.Y > -200) {
+                    // Speed.X + Speed.Y, taken along the wind, is used as a cap: once the summed
+                    // speed reaches 200 the wind's way, the wind stops adding.
+                    if ((p.Speed.X + p.Speed.Y) * (windForce.X + windForce.Y) < 200) {
                         p.Speed += windForce * 23 * Engine.DeltaTime * 60f;
                         if (direction == 0) {
                             if (p.Speed.Y >= 0) {
@@ -142,7 +142,7 @@ namespace Celeste.Mod.MelbeRel.Entities {
                 if (crystal.Position.X > boundMin.X && crystal.Position.X < boundMax.X
                     && crystal.Position.Y > boundMin.Y && crystal.Position.Y < boundMax.Y)
                 {
-                    if (crystal.Speed.X + crystal.Speed.Y > -200) {
+                    if ((crystal.Speed.X + crystal.Speed.Y) * (windForce.X + windForce.Y) < 200) {
                         crystal.Speed += windForce * 23 * Engine.DeltaTime * 60f;
                         if ((crystal.Speed.Y > 0) && (direction == 0)) {
                             crystal.Speed.Y -= 5 * Engine.DeltaTime * 60f;
@@ -158,7 +158,7 @@ namespace Celeste.Mod.MelbeRel.Entities {
                     if (g.Position.X > boundMin.X && g.Position.X < boundMax.X
                     && g.Position.Y > boundMin.Y && g.Position.Y < boundMax.Y)
                     {
-                        if (g.Speed.X + g.Speed.Y > -170) {
+                        if ((g.Speed.X + g.Speed.Y) * (windForce.X + windForce.Y) < 170) {
                             g.Speed += windForce * 16 * Engine.DeltaTime * 60f;
                             if ((g.Speed.Y > 0) && (direction == 0)) {
                                 g.Speed.Y -= 6 * Engine.DeltaTime * 60f;

@@ -15,11 +15,12 @@ public class OpenURL : Trigger
 	private string targeturl;
 
 	/// <summary>
-	/// Matches the exact host or any subdomain; relative or malformed URLs return false.
+	/// Matches a web link to the exact host or any subdomain; relative or malformed URLs and other
+	/// schemes return false.
 	/// </summary>
 	private static bool IsBralazoDomain(string url)
 	{
-		if (!Uri.TryCreate(url, UriKind.Absolute, out Uri uri))
+		if (!Uri.TryCreate(url, UriKind.Absolute, out Uri uri) || (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp))
 			return false;
 
 		// Hosts are lowercased so a mixed-case host still matches the domain.

@@ -22,13 +22,25 @@ public class EntityTests
         using Game game = new Game();
         game.Load(new Vector2(100f, 108f), new[] { Game.Data("MelbeRel/dupeBooster", 100f, 100f, values: new { iterations = 2, offset_x = 30f, offset_y = -10f }) });
 
-        game.Step();
+        game.Step(30);
         Assert.Equal(new Vector2(130f, 90f), game.Find<DupeBooster>().Position);
         game.Player.Position = new Vector2(130f, 98f);
         game.Step();
 
         Assert.Equal(new[] { new Vector2(100f, 100f), new Vector2(130f, 90f) }, game.Level.Entities.FindAll<Booster>().Select(b => b.Position));
         Assert.Null(game.Find<DupeBooster>());
+    }
+
+    [Fact]
+    public void DupeBoosterSpendsOneUseOnATouchThatLasts()
+    {
+        using Game game = new Game();
+        game.Load(new Vector2(100f, 108f), new[] { Game.Data("MelbeRel/dupeBooster", 100f, 100f, values: new { iterations = 2 }) });
+
+        game.Step(10);
+
+        Assert.Single(game.Level.Entities.FindAll<Booster>());
+        Assert.NotNull(game.Find<DupeBooster>());
     }
 
     [Theory]
@@ -51,6 +63,21 @@ public class EntityTests
     }
 
     [Fact]
+    public void RightwardWindStopsAtItsCap()
+    {
+        using Game game = new Game();
+        game.Load(new Vector2(90f, 55f), new[] { Game.Data("MelbeRel/windGenerator", 40f, 40f, 64, 64, new { direction = 2 }), Game.Data("theoCrystal", 90f, 55f), Game.Data("glider", 90f, 55f) });
+        game.Player.Speed = game.Find<TheoCrystal>().Speed = new Vector2(200f, 0f);
+        game.Find<Glider>().Speed = new Vector2(170f, 0f);
+
+        game.Step();
+
+        Assert.Equal(new Vector2(200f, 0f), game.Player.Speed);
+        Assert.Equal(new Vector2(200f, 0f), game.Find<TheoCrystal>().Speed);
+        Assert.Equal(new Vector2(170f, 0f), game.Find<Glider>().Speed);
+    }
+
+    [Fact]
     public void UpwardWindStopsAtItsCapAndItsBoostLingersAfterLeaving()
     {
         using Game game = new Game();
@@ -70,12 +97,16 @@ public class EntityTests
     public void ForkliftDrivesWithTheInputStopsAtAWallJumpsAndHoldsThePlayer()
     {
         using Game game = new Game();
-        game.Load(new Vector2(94f, 125f), new[] { Game.Data("MelbeRel/forklift_Ver4", 100f, 150f) }, new[] { new Rectangle(0, 150, 320, 30), new Rectangle(200, 0, 20, 150) });
+        game.Load(new Vector2(94f, 125f), new[] { Game.Data("MelbeRel/forklift_Ver4", 40f, 150f) }, new[] { new Rectangle(0, 150, 320, 30), new Rectangle(200, 0, 20, 150) });
         Forklift_Ver4 forklift = game.Find<Forklift_Ver4>();
+        game.Step();
+        Assert.Equal(new Vector2(100f, 150f), forklift.Position);
 
         Input.MoveX.Value = 1;
-        game.Step(20);
-        Assert.InRange(forklift.X, 101f, 167f);
+        float travel = 0f;
+        for (int i = 0; i < 20; i++, travel += forklift.Speed.X)
+            game.Step();
+        Assert.InRange(forklift.X - 100f, travel - 1.5f, travel + 1.5f);
         game.Step(150);
         Assert.Equal(new Vector2(168f, 150f), forklift.Position);
         Assert.Equal(forklift.Position + new Vector2(-6f, -25f), game.Player.Position);
@@ -92,7 +123,7 @@ public class EntityTests
     public void RadialForcePullsAPlayerInsideItsSizeTowardTheCentreOnly(string id)
     {
         using Game game = new Game();
-        game.Load(new Vector2(190f, 90f), new[] { Game.Data(id, 160f, 90f, values: new { DHVersion = 1, size = 60f, strength = 26f, minStrength = 0f }) });
+        game.Load(new Vector2(190f, 90f), new[] { Game.Data(id, 160f, 90f, values: new { DHVersion = 1, size = 60f, strength = 26f }) });
 
         game.Step();
         Near(new Vector2(-52f, 0f), game.Player.Speed);
@@ -172,6 +203,27 @@ public class EntityTests
         game.Player.Speed = Vector2.Zero;
         game.Step(10);
         Assert.Equal(Vector2.Zero, game.Player.Speed);
+    }
+
+    [Theory]
+    [InlineData("MelbeRel/spinningPlatform_Ver1")]
+    [InlineData("MelbeRel/spinningPlatform_Ver3")]
+    [InlineData("MelbeRel/spinningPlatform_Ver4")]
+    [InlineData("MelbeRel/spinningPlatformAlt_Ver1")]
+    [InlineData("MelbeRel/spinningPlatformAlt_Ver3")]
+    [InlineData("MelbeRel/spinningPlatformAlt_Ver4")]
+    [InlineData("MelbeRel/spinningPlatformHalfturn_Ver1")]
+    [InlineData("MelbeRel/spinningPlatformHalfturn_Ver3")]
+    [InlineData("MelbeRel/spinningPlatformHalfturn_Ver4")]
+    public void PlatformStartingOffShowsTheFirstHue(string id)
+    {
+        using Game game = new Game();
+        game.Load(new Vector2(20f, 20f), new[] { Game.Data(id, 100f, 100f, values: new { hueA = "#ff0000", hueB = "#0000ff" }) });
+        Entity platform = game.Level.Entities.First(e => e is not Player);
+
+        platform.Render();
+
+        Assert.Equal(new Color(255, 0, 0), platform.Components.OfType<Sprite>().First().Color);
     }
 
     [Theory]

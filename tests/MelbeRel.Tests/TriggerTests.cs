@@ -104,6 +104,7 @@ public class TriggerTests
     [InlineData("https://maker-site.example.evil.test/", "https://helper.maker-site.example/openurl?url=https%3A%2F%2Fmaker-site.example.evil.test%2F&map=Test%2FArea")]
     [InlineData("https://evilmaker-site.example/?a=1&b=2", "https://helper.maker-site.example/openurl?url=https%3A%2F%2Fevilmaker-site.example%2F%3Fa%3D1%26b%3D2&map=Test%2FArea")]
     [InlineData("maker-site.example/maps", "https://helper.maker-site.example/openurl?url=maker-site.example%2Fmaps&map=Test%2FArea")]
+    [InlineData("file://maker-site.example/share/run.sh", "https://helper.maker-site.example/openurl?url=file%3A%2F%2Fmaker-site.example%2Fshare%2Frun.sh&map=Test%2FArea")]
     [System.Runtime.Versioning.SupportedOSPlatform("linux")]
     public void OpenURLOpensMakerSiteLinksAsIsAndOthersThroughTheRedirectPage(string url, string opened)
     {

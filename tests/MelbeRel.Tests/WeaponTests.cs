@@ -104,7 +104,7 @@ public class WeaponTests
     public void DummyTakesAHitAndShowsItsCooldown()
     {
         using Game game = new Game();
-        game.Load(Spawn, new[] { Game.Data("MelbeRel/Dummy", 150f, 92f) });
+        game.Load(Spawn, new[] { Game.Data("MelbeRel/Dummy", 150f, 92f), Game.Data("dashBlock", 144f, 84f, 16, 16) });
         Dummy dummy = game.Find<Dummy>();
         Equip<PlasmaGun>(game, 2);
         MInput.Mouse.Position = new Vector2(250f, 94f);
@@ -113,6 +113,7 @@ public class WeaponTests
         game.Step(10);
 
         Assert.Equal(90f, dummy.health);
+        Assert.NotNull(game.Find<DashBlock>());
         Assert.True(dummy.damageCooldown > 0f);
     }
 
@@ -186,17 +187,20 @@ public class WeaponTests
         Assert.True(game.Player.Y > held.Y + 10f);
     }
 
-    [Fact]
-    public void ReleasingALodgeThrowsNothingAndTheNextHoldSlowsTimeAndThrows()
+    [Theory]
+    [InlineData(20)]
+    [InlineData(300)]
+    public void ReleasingALodgeThrowsNothingAndTheNextHoldSlowsTimeAndThrows(int lodgeFrames)
     {
         using Game game = new Game();
         game.Load(Spawn, solids: new[] { Wall });
         Spear spear = AimSpear(game);
         MInput.Mouse.RightHeld = true;
-        game.Step(20);
+        game.Step(lodgeFrames);
         MInput.Mouse.RightHeld = false;
         game.Step();
         Assert.DoesNotContain("event:/melberel_spear", Audio.Played);
+        game.Player.Stamina = 110f;
 
         MInput.Mouse.Position = new Vector2(0f, 86f);
         game.Step();
