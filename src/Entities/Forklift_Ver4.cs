@@ -103,9 +103,6 @@ namespace Celeste.Mod.MelbeRel.Entities
             {
                 return;
             }
-            // Runs the placing coroutine alone: Solid's own Update would move the forklift a
-            // second time, by Speed * DeltaTime.
-            Get<Coroutine>()?.Update();
             // The player is forced to state 0 every frame so that riding overrides normal
             // movement.
             player.StateMachine.State = 0;
