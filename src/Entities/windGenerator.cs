@@ -108,9 +108,10 @@ namespace Celeste.Mod.MelbeRel.Entities {
                 {
                     // Each wind generator keeps its own playerBoost.
                     playerBoost = 2f;
-                    // Speed.X + Speed.Y, taken along the wind, is used as a cap: once the summed
-                    // speed reaches 200 the wind's way, the wind stops adding.
-                    if ((p.Speed.X + p.Speed.Y) * (windForce.X + windForce.Y) < 200) {
+                    // Speed.X + Speed.Y is used as a cap: once the summed speed reaches -200 the
+                    // wind stops adding, which limits upward or leftward build-up; the rightward
+                    // wind takes the same cap with X turned round.
+                    if (direction == 2 ? p.Speed.X - p.Speed.Y < 200 : p.Speed.X + p.Speed.Y > -200) {
                         p.Speed += windForce * 23 * Engine.DeltaTime * 60f;
                         if (direction == 0) {
                             if (p.Speed.Y >= 0) {
@@ -142,7 +143,7 @@ namespace Celeste.Mod.MelbeRel.Entities {
                 if (crystal.Position.X > boundMin.X && crystal.Position.X < boundMax.X
                     && crystal.Position.Y > boundMin.Y && crystal.Position.Y < boundMax.Y)
                 {
-                    if ((crystal.Speed.X + crystal.Speed.Y) * (windForce.X + windForce.Y) < 200) {
+                    if (direction == 2 ? crystal.Speed.X - crystal.Speed.Y < 200 : crystal.Speed.X + crystal.Speed.Y > -200) {
                         crystal.Speed += windForce * 23 * Engine.DeltaTime * 60f;
                         if ((crystal.Speed.Y > 0) && (direction == 0)) {
                             crystal.Speed.Y -= 5 * Engine.DeltaTime * 60f;
@@ -158,7 +159,7 @@ namespace Celeste.Mod.MelbeRel.Entities {
                     if (g.Position.X > boundMin.X && g.Position.X < boundMax.X
                     && g.Position.Y > boundMin.Y && g.Position.Y < boundMax.Y)
                     {
-                        if ((g.Speed.X + g.Speed.Y) * (windForce.X + windForce.Y) < 170) {
+                        if (direction == 2 ? g.Speed.X - g.Speed.Y < 170 : g.Speed.X + g.Speed.Y > -170) {
                             g.Speed += windForce * 16 * Engine.DeltaTime * 60f;
                             if ((g.Speed.Y > 0) && (direction == 0)) {
                                 g.Speed.Y -= 6 * Engine.DeltaTime * 60f;

@@ -63,7 +63,7 @@ public class EntityTests
     }
 
     [Fact]
-    public void RightwardWindStopsAtItsCap()
+    public void RightwardWindStopsAtItsCapButStillPushesWhatMovesDown()
     {
         using Game game = new Game();
         game.Load(new Vector2(90f, 55f), new[] { Game.Data("MelbeRel/windGenerator", 40f, 40f, 64, 64, new { direction = 2 }), Game.Data("theoCrystal", 90f, 55f), Game.Data("glider", 90f, 55f) });
@@ -75,6 +75,16 @@ public class EntityTests
         Assert.Equal(new Vector2(200f, 0f), game.Player.Speed);
         Assert.Equal(new Vector2(200f, 0f), game.Find<TheoCrystal>().Speed);
         Assert.Equal(new Vector2(170f, 0f), game.Find<Glider>().Speed);
+
+        game.Player.Speed = Vector2.Zero;
+        game.Player.StartDash(Vector2.UnitY);
+        game.Find<TheoCrystal>().Speed = game.Find<Glider>().Speed = new Vector2(0f, 240f);
+        game.Step();
+
+        Assert.Equal(23f, game.Player.Speed.X, 3);
+        Assert.True(game.Player.Speed.Y > 0f);
+        Assert.Equal(23f, game.Find<TheoCrystal>().Speed.X, 3);
+        Assert.Equal(16f, game.Find<Glider>().Speed.X, 3);
     }
 
     [Fact]
@@ -97,16 +107,17 @@ public class EntityTests
     public void ForkliftDrivesWithTheInputStopsAtAWallJumpsAndHoldsThePlayer()
     {
         using Game game = new Game();
-        game.Load(new Vector2(94f, 125f), new[] { Game.Data("MelbeRel/forklift_Ver4", 40f, 150f) }, new[] { new Rectangle(0, 150, 320, 30), new Rectangle(200, 0, 20, 150) });
+        game.Load(new Vector2(94f, 150f), new[] { Game.Data("MelbeRel/forklift_Ver4", 40f, 150f) }, new[] { new Rectangle(0, 150, 320, 30), new Rectangle(200, 0, 20, 150) });
         Forklift_Ver4 forklift = game.Find<Forklift_Ver4>();
         game.Step();
-        Assert.Equal(new Vector2(100f, 150f), forklift.Position);
+        Assert.Equal(new Vector2(40f, 150f), forklift.Position);
+        Assert.Equal(forklift.Position + new Vector2(-6f, -25f), game.Player.Position);
 
         Input.MoveX.Value = 1;
         float travel = 0f;
         for (int i = 0; i < 20; i++, travel += forklift.Speed.X)
             game.Step();
-        Assert.InRange(forklift.X - 100f, travel - 1.5f, travel + 1.5f);
+        Assert.InRange(forklift.X - 40f, travel - 1.5f, travel + 1.5f);
         game.Step(150);
         Assert.Equal(new Vector2(168f, 150f), forklift.Position);
         Assert.Equal(forklift.Position + new Vector2(-6f, -25f), game.Player.Position);
