@@ -66,24 +66,23 @@ namespace Celeste.Mod.MelbeRel
         public override void Load()
         {
             isMenu = true;
-            Engine instance = Engine.Instance;
             grapple = WeaponRegistry.New<GrappleHook>("dh_grapple");
             grapple.RegisterLockon(typeof(FinalBoss), new Vector2(0f, -7f));
-            grapple.RegisterLockon(typeof(FlyFeather), new Vector2(0f, 0.0f));
-            grapple.RegisterLockon(typeof(Bumper), new Vector2(0f, 0.0f));
-            grapple.RegisterLockon(typeof(Booster), new Vector2(0f, 0.0f));
+            grapple.RegisterLockon(typeof(FlyFeather), Vector2.Zero);
+            grapple.RegisterLockon(typeof(Bumper), Vector2.Zero);
+            grapple.RegisterLockon(typeof(Booster), Vector2.Zero);
             grapple.RegisterLockon(typeof(BadelineBoost), new Vector2(0f, 5f));
-            grapple.RegisterLockon(typeof(FlingBird), new Vector2(0f, 0.0f));
+            grapple.RegisterLockon(typeof(FlingBird), Vector2.Zero);
             grapple.RegisterLockon(typeof(TheoCrystal), new Vector2(0f, -10f));
-            grapple.RegisterLockon(typeof(Seeker), new Vector2(0f, 0.0f));
-            grapple.RegisterLockon(typeof(Snowball), new Vector2(0f, 0.0f));
-            grapple.RegisterLockon(typeof(Puffer), new Vector2(0f, 0.0f));
-            grapple.RegisterLockon(typeof(GrappleHookPoint), new Vector2(0f, 0.0f));
-            grapple.RegisterLockon(typeof(FireBall), new Vector2(0f, 0.0f));
-            grapple.RegisterLockon(typeof(WarpHook), new Vector2(0f, 0.0f));
-            grapple.RegisterLockon(typeof(Enemy), new Vector2(0f, 0.0f));
+            grapple.RegisterLockon(typeof(Seeker), Vector2.Zero);
+            grapple.RegisterLockon(typeof(Snowball), Vector2.Zero);
+            grapple.RegisterLockon(typeof(Puffer), Vector2.Zero);
+            grapple.RegisterLockon(typeof(GrappleHookPoint), Vector2.Zero);
+            grapple.RegisterLockon(typeof(FireBall), Vector2.Zero);
+            grapple.RegisterLockon(typeof(WarpHook), Vector2.Zero);
+            grapple.RegisterLockon(typeof(Enemy), Vector2.Zero);
             plasmagun = WeaponRegistry.New<PlasmaGun>("dh_plasmagun");
-            plasmagun.RegisterLockon(typeof(Enemy), new Vector2(0f, 0.0f));
+            plasmagun.RegisterLockon(typeof(Enemy), Vector2.Zero);
             spear = WeaponRegistry.New<Spear>("dh_spear");
             Everest.Events.Level.OnLoadLevel += OnLoadLevel;
             Everest.Events.Level.OnExit += OnExitLevel;
@@ -104,7 +103,6 @@ namespace Celeste.Mod.MelbeRel
             isMenu = false;
 
             gamelevel = level;
-            Engine instance = Engine.Instance;
             // Preview sprites are created on each level load, not in Load, which keeps sprite bank
             // lookups until a level is actually loaded.
             grapple.weaponPreview = GFX.SpriteBank.Create("dh_grapple_preview");
@@ -130,7 +128,7 @@ namespace Celeste.Mod.MelbeRel
             if (Settings.UnlockFPS)
             {
                 Engine.Instance.IsFixedTimeStep = true;
-                Engine.Instance.TargetElapsedTime = TimeSpan.FromSeconds(1.0 / (double)Settings.LevelFPS);
+                Engine.Instance.TargetElapsedTime = TimeSpan.FromSeconds(1.0 / Settings.LevelFPS);
             }
             else
             {
@@ -161,7 +159,7 @@ namespace Celeste.Mod.MelbeRel
             if (Settings.UnlockFPS)
             {
                 Engine.Instance.IsFixedTimeStep = true;
-                Engine.Instance.TargetElapsedTime = TimeSpan.FromSeconds(1.0 / (double)Settings.MenuFPS);
+                Engine.Instance.TargetElapsedTime = TimeSpan.FromSeconds(1.0 / Settings.MenuFPS);
             }
             else
             {
