@@ -42,14 +42,14 @@ public class AutoCam_Ver3 : Trigger
 		Level level = SceneAs<Level>();
 		int width = level.Camera.Viewport.Width;
 		int height = level.Camera.Viewport.Height;
-		target = new Vector2(player.Position.X - (float)(width / 2), player.Position.Y - (float)(height / 2));
+		target = new Vector2(player.Position.X - width / 2, player.Position.Y - height / 2);
 		// Each frame closes 1/30 of the gap; a 300 pixel gap shrinks to 290.
 		position += (target - position) / 30f;
 		Rectangle bounds = level.Bounds;
 		// Clamping keeps the viewport inside level bounds; a level narrower than the viewport
 		// makes the max below the min.
-		position.X = MathHelper.Clamp(position.X + offset.X / 60f, (float)bounds.Left, (float)(bounds.Right - width));
-		position.Y = MathHelper.Clamp(position.Y + offset.Y / 60f, (float)bounds.Top, (float)(bounds.Bottom - height));
+		position.X = MathHelper.Clamp(position.X + offset.X / 60f, bounds.Left, bounds.Right - width);
+		position.Y = MathHelper.Clamp(position.Y + offset.Y / 60f, bounds.Top, bounds.Bottom - height);
 		level.Camera.Position = position;
 	}
 }

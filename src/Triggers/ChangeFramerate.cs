@@ -27,7 +27,7 @@ public class ChangeFramerate : Trigger
 	{
 		Engine.Instance.IsFixedTimeStep = true;
 		// A framerate of 0 divides to infinity and TimeSpan.FromSeconds throws.
-		Engine.Instance.TargetElapsedTime = TimeSpan.FromSeconds(1.0 / (double)framerate);
+		Engine.Instance.TargetElapsedTime = TimeSpan.FromSeconds(1.0 / framerate);
 		base.OnEnter(player);
 		// This is set only after the timestep change; the module clears it again on level load and
 		// exit.
