@@ -22,7 +22,7 @@ public class SpinningPlatformAlt_Ver1 : Entity
 	private bool interacted = false;
 	private bool state;
 	private bool upsideDown;
-	private bool hiis;
+	private bool hueIgnoresInitState;
 	private string hueA;
 	private string hueB;
 	private string spriteA;
@@ -35,10 +35,10 @@ public class SpinningPlatformAlt_Ver1 : Entity
 	{
 		state = data.Bool("state", false);
 		upsideDown = data.Bool("upsideDown", false);
-		hiis = data.Bool("hueIgnoresInitState", false);
+		hueIgnoresInitState = data.Bool("hueIgnoresInitState", false);
 		// Hues swap only when the platform starts on without hueIgnoresInitState, so it
 		// starts in hueA; with the option, hueA is always the colour of state false.
-		if (!state || hiis)
+		if (!state || hueIgnoresInitState)
 		{
 			hueA = data.String("hueA", "#ffffff");
 			hueB = data.String("hueB", "#ffffff");

@@ -21,7 +21,7 @@ public class SpinningPlatformAlt_Ver4 : Entity
 
     private bool state;
     private bool upsideDown;
-    private bool hiis;
+    private bool hueIgnoresInitState;
     private string hueA;
     private string hueB;
     private string spriteA;
@@ -37,11 +37,11 @@ public class SpinningPlatformAlt_Ver4 : Entity
     {
         this.state = data.Bool("state");
         this.upsideDown = data.Bool("upsideDown");
-        this.hiis = data.Bool("hueIgnoresInitState");
+        this.hueIgnoresInitState = data.Bool("hueIgnoresInitState");
 
         // Hues swap only when the platform starts on without hueIgnoresInitState, so it
         // starts in hueA; with the option, hueA is always the colour of state false.
-        if (!this.state || this.hiis)
+        if (!this.state || this.hueIgnoresInitState)
         {
             this.hueA = data.String("hueA", "#ffffff");
             this.hueB = data.String("hueB", "#ffffff");

@@ -21,7 +21,7 @@ namespace Celeste.Mod.MelbeRel.Entities
         private Sprite arrowsprite;
         private bool state;
         private bool upsideDown;
-        private bool hiis;
+        private bool hueIgnoresInitState;
         private string hueA;
         private string hueB;
         private string spriteA;
@@ -33,10 +33,10 @@ namespace Celeste.Mod.MelbeRel.Entities
         {
             this.state = data.Bool("state", false);
             this.upsideDown = data.Bool("upsideDown", false);
-            this.hiis = data.Bool("hueIgnoresInitState", false);
+            this.hueIgnoresInitState = data.Bool("hueIgnoresInitState", false);
             // Hues swap only when the platform starts on without hueIgnoresInitState, so it
             // starts in hueA; with the option, hueA is always the colour of state false.
-            if (!this.state || this.hiis)
+            if (!this.state || this.hueIgnoresInitState)
             {
                 this.hueA = data.String("hueA", "#ffffff");
                 this.hueB = data.String("hueB", "#ffffff");

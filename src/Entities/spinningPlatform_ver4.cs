@@ -14,7 +14,7 @@ namespace Celeste.Mod.MelbeRel.Entities {
         bool interacted = false;
         bool state;
         bool upsideDown;
-        bool hiis;
+        bool hueIgnoresInitState;
         float target = 0.0f;
         float rotateSpeed = 0.0f;
         string hueA;
@@ -26,10 +26,10 @@ namespace Celeste.Mod.MelbeRel.Entities {
         public SpinningPlatform_Ver4(EntityData data, Vector2 offset) : base(data.Position + offset) {
             state = data.Bool("state");
             upsideDown = data.Bool("upsideDown");
-            hiis = data.Bool("hueIgnoresInitState");
+            hueIgnoresInitState = data.Bool("hueIgnoresInitState");
             // Hues swap only when the platform starts on without hueIgnoresInitState, so it
             // starts in hueA; with the option, hueA is always the colour of state false.
-            if (!state || hiis) {
+            if (!state || hueIgnoresInitState) {
                 hueA = data.String("hueA", "#ffffff");
                 hueB = data.String("hueB", "#ffffff");
             } else {
