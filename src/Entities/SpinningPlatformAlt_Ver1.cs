@@ -25,8 +25,8 @@ public class SpinningPlatformAlt_Ver1 : Entity
 	private bool hueIgnoresInitState;
 	private string hueA;
 	private string hueB;
-	private string spriteA;
-	private string spriteB;
+	private string spriteId;
+	private string bgSpriteId;
 	private float target = 0f;
 	private float rotateSpeed = 0f;
 
@@ -48,11 +48,11 @@ public class SpinningPlatformAlt_Ver1 : Entity
 			hueA = data.String("hueB", "#ffffff");
 			hueB = data.String("hueA", "#ffffff");
 		}
-		spriteA = data.String("sprite", "dh_spinningPlatformAlt");
-		spriteB = data.String("bgSprite", "dh_spinningPlatformAltBack");
+		spriteId = data.String("sprite", "dh_spinningPlatformAlt");
+		bgSpriteId = data.String("bgSprite", "dh_spinningPlatformAltBack");
 		arrowsprite = GFX.SpriteBank.Create("dh_spinningPlatformArrows");
-		sprite = GFX.SpriteBank.Create(spriteA);
-		bgsprite = GFX.SpriteBank.Create(spriteB);
+		sprite = GFX.SpriteBank.Create(spriteId);
+		bgsprite = GFX.SpriteBank.Create(bgSpriteId);
 		Add(sprite);
 		if (upsideDown)
         {

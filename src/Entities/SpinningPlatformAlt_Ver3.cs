@@ -24,8 +24,8 @@ public class SpinningPlatformAlt_Ver3 : Entity
 	private bool hueIgnoresInitState;
 	private string hueA;
 	private string hueB;
-	private string spriteA;
-	private string spriteB;
+	private string spriteId;
+	private string bgSpriteId;
 	private float target = 0f;
 	private float rotateSpeed = 0f;
 
@@ -47,11 +47,11 @@ public class SpinningPlatformAlt_Ver3 : Entity
 			hueA = data.String("hueB", "#ffffff");
 			hueB = data.String("hueA", "#ffffff");
 		}
-		spriteA = data.String("sprite", "dh_spinningPlatformAlt");
-		spriteB = data.String("bgSprite", "dh_spinningPlatformAltBack");
+		spriteId = data.String("sprite", "dh_spinningPlatformAlt");
+		bgSpriteId = data.String("bgSprite", "dh_spinningPlatformAltBack");
 		arrowsprite = GFX.SpriteBank.Create("dh_spinningPlatformArrows");
-		sprite = GFX.SpriteBank.Create(spriteA);
-		bgsprite = GFX.SpriteBank.Create(spriteB);
+		sprite = GFX.SpriteBank.Create(spriteId);
+		bgsprite = GFX.SpriteBank.Create(bgSpriteId);
 		Add(sprite);
 		if (upsideDown)
         {

@@ -24,8 +24,8 @@ public class SpinningPlatformAlt_Ver4 : Entity
     private bool hueIgnoresInitState;
     private string hueA;
     private string hueB;
-    private string spriteA;
-    private string spriteB;
+    private string spriteId;
+    private string bgSpriteId;
 
     private bool interacted = false;
 
@@ -52,15 +52,15 @@ public class SpinningPlatformAlt_Ver4 : Entity
             this.hueB = data.String("hueA", "#ffffff");
         }
 
-        this.spriteA = data.String("sprite", "dh_spinningPlatformAlt");
-        this.spriteB = data.String("bgSprite", "dh_spinningPlatformAltBack");
+        this.spriteId = data.String("sprite", "dh_spinningPlatformAlt");
+        this.bgSpriteId = data.String("bgSprite", "dh_spinningPlatformAltBack");
 
         // The arrow sprite is never added as a component; Render draws it by hand along with
         // bgsprite.
         this.arrowsprite = GFX.SpriteBank.Create("dh_spinningPlatformArrows");
 
-        this.sprite = GFX.SpriteBank.Create(spriteA);
-        this.bgsprite = GFX.SpriteBank.Create(spriteB);
+        this.sprite = GFX.SpriteBank.Create(spriteId);
+        this.bgsprite = GFX.SpriteBank.Create(bgSpriteId);
 
         // Only the main sprite is added, so its animation updates; the other sprites are
         // positioned and drawn in Render.

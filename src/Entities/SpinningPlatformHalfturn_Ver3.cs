@@ -25,8 +25,8 @@ public class SpinningPlatformHalfturn_Ver3 : Entity
     private bool hueIgnoresInitState;
     private string hueA;
     private string hueB;
-    private string spriteA;
-    private string spriteB;
+    private string spriteId;
+    private string bgSpriteId;
 
     private float target = 0f;
     private float rotateSpeed = 0f;
@@ -53,11 +53,11 @@ public class SpinningPlatformHalfturn_Ver3 : Entity
             this.hueB = data.String("hueA", "#ffffff");
         }
 
-        this.spriteA = data.String("sprite", "dh_spinningPlatform");
-        this.spriteB = data.String("bgSprite", "dh_spinningPlatformHalfturnBack");
+        this.spriteId = data.String("sprite", "dh_spinningPlatform");
+        this.bgSpriteId = data.String("bgSprite", "dh_spinningPlatformHalfturnBack");
 
-        this.sprite = GFX.SpriteBank.Create(spriteA);
-        this.bgsprite = GFX.SpriteBank.Create(spriteB);
+        this.sprite = GFX.SpriteBank.Create(spriteId);
+        this.bgsprite = GFX.SpriteBank.Create(bgSpriteId);
         this.arrowspriteA = GFX.SpriteBank.Create("dh_spinningPlatformArrows");
         this.arrowspriteB = GFX.SpriteBank.Create("dh_spinningPlatformArrows");
 

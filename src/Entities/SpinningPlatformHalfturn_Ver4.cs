@@ -25,8 +25,8 @@ namespace Celeste.Mod.MelbeRel.Entities
         private bool hueIgnoresInitState;
         private string hueA;
         private string hueB;
-        private string spriteA;
-        private string spriteB;
+        private string spriteId;
+        private string bgSpriteId;
         private float target = 0f;
         private float rotateSpeed = 0f;
         private bool interacted = false;
@@ -47,10 +47,10 @@ namespace Celeste.Mod.MelbeRel.Entities
                 this.hueA = data.String("hueB", "#ffffff");
                 this.hueB = data.String("hueA", "#ffffff");
             }
-            this.spriteA = data.String("sprite", "dh_spinningPlatform");
-            this.spriteB = data.String("bgSprite", "dh_spinningPlatformHalfturnBack");
-            this.sprite = GFX.SpriteBank.Create(this.spriteA);
-            this.bgsprite = GFX.SpriteBank.Create(this.spriteB);
+            this.spriteId = data.String("sprite", "dh_spinningPlatform");
+            this.bgSpriteId = data.String("bgSprite", "dh_spinningPlatformHalfturnBack");
+            this.sprite = GFX.SpriteBank.Create(this.spriteId);
+            this.bgsprite = GFX.SpriteBank.Create(this.bgSpriteId);
             this.arrowspriteA = GFX.SpriteBank.Create("dh_spinningPlatformArrows");
             this.arrowspriteB = GFX.SpriteBank.Create("dh_spinningPlatformArrows");
 

@@ -20,8 +20,8 @@ namespace Celeste.Mod.MelbeRel.Entities {
         string hueA;
         string hueB;
 
-        string spriteA;
-        string spriteB;
+        string spriteId;
+        string bgSpriteId;
 
         public SpinningPlatform_Ver4(EntityData data, Vector2 offset) : base(data.Position + offset) {
             state = data.Bool("state");
@@ -36,10 +36,10 @@ namespace Celeste.Mod.MelbeRel.Entities {
                 hueA = data.String("hueB", "#ffffff");
                 hueB = data.String("hueA", "#ffffff");
             }
-			spriteA = data.String("sprite", "dh_spinningPlatform");
-			spriteB = data.String("bgSprite", "dh_spinningPlatformBack");
-			sprite = GFX.SpriteBank.Create(spriteA);
-            bgsprite = GFX.SpriteBank.Create(spriteB);
+			spriteId = data.String("sprite", "dh_spinningPlatform");
+			bgSpriteId = data.String("bgSprite", "dh_spinningPlatformBack");
+			sprite = GFX.SpriteBank.Create(spriteId);
+            bgsprite = GFX.SpriteBank.Create(bgSpriteId);
             arrowsprite = GFX.SpriteBank.Create("dh_spinningPlatformArrows");
             Add(sprite);
             if (upsideDown) {
