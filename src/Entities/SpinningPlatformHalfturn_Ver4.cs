@@ -115,8 +115,8 @@ namespace Celeste.Mod.MelbeRel.Entities
                 this.sprite.Rotation += this.rotateSpeed * Engine.DeltaTime * 60f;
                 // Throws only fire while |rotateSpeed| exceeds 0.3, which happens early in a
                 // swing; a player touching it late in the swing is not thrown.
-                Player entity = base.Scene.Tracker.GetEntity<Player>();
-                if (entity != null && entity.CollideCheck(this) && interacted == false)
+                Player player = base.Scene.Tracker.GetEntity<Player>();
+                if (player != null && player.CollideCheck(this) && interacted == false)
                 {
                     if (this.upsideDown == false) {
                         // Negative speed with the player on the right side launches up at 400 and
@@ -124,19 +124,19 @@ namespace Celeste.Mod.MelbeRel.Entities
                         // with a fixed sideways speed of 390.
                         if (this.rotateSpeed < -0.3f)
                         {
-                            if (entity.Position.X > this.Position.X)
+                            if (player.Position.X > this.Position.X)
                             {
-                                entity.StateMachine.State = 0;
-                                entity.Speed.Y = -400f;
-                                entity.Speed.X *= 1.2f;
-                                entity.RefillDash();
+                                player.StateMachine.State = 0;
+                                player.Speed.Y = -400f;
+                                player.Speed.X *= 1.2f;
+                                player.RefillDash();
                             }
                             else
                             {
-                                entity.StateMachine.State = 7;
-                                entity.Speed.Y = -140f;
-                                entity.Speed.X = 390f;
-                                entity.RefillDash();
+                                player.StateMachine.State = 7;
+                                player.Speed.Y = -140f;
+                                player.Speed.X = 390f;
+                                player.RefillDash();
                             }
                             interacted = true;
                             Celeste.Freeze(0.04f);
@@ -146,19 +146,19 @@ namespace Celeste.Mod.MelbeRel.Entities
                         // with the spin direction.
                         if (this.rotateSpeed > 0.3f)
                         {
-                            if (entity.Position.X < this.Position.X)
+                            if (player.Position.X < this.Position.X)
                             {
-                                entity.StateMachine.State = 0;
-                                entity.Speed.Y = -400f;
-                                entity.Speed.X *= 1.2f;
-                                entity.RefillDash();
+                                player.StateMachine.State = 0;
+                                player.Speed.Y = -400f;
+                                player.Speed.X *= 1.2f;
+                                player.RefillDash();
                             }
                             else
                             {
-                                entity.StateMachine.State = 7;
-                                entity.Speed.Y = -140f;
-                                entity.Speed.X = -390f;
-                                entity.RefillDash();
+                                player.StateMachine.State = 7;
+                                player.Speed.Y = -140f;
+                                player.Speed.X = -390f;
+                                player.RefillDash();
                             }
                             interacted = true;
                             Celeste.Freeze(0.04f);
@@ -171,18 +171,18 @@ namespace Celeste.Mod.MelbeRel.Entities
                         // other side is sent sideways away from the centre.
                         if (this.rotateSpeed < -0.3f)
                         {
-                            if (entity.Position.X > this.Position.X)
+                            if (player.Position.X > this.Position.X)
                             {
-                                entity.StateMachine.State = 7;
-                                entity.Speed.Y = -140f;
-                                entity.Speed.X = -390f;
-                                entity.RefillDash();
+                                player.StateMachine.State = 7;
+                                player.Speed.Y = -140f;
+                                player.Speed.X = -390f;
+                                player.RefillDash();
                             }
                             else
                             {
-                                entity.StateMachine.State = 0;
-                                entity.Speed.Y = 400f;
-                                entity.RefillDash();
+                                player.StateMachine.State = 0;
+                                player.Speed.Y = 400f;
+                                player.RefillDash();
                             }
                             interacted = true;
                             Celeste.Freeze(0.04f);
@@ -190,18 +190,18 @@ namespace Celeste.Mod.MelbeRel.Entities
                         }
                         if (this.rotateSpeed > 0.3f)
                         {
-                            if (entity.Position.X < this.Position.X)
+                            if (player.Position.X < this.Position.X)
                             {
-                                entity.StateMachine.State = 7;
-                                entity.Speed.Y = -140f;
-                                entity.Speed.X = 390f;
-                                entity.RefillDash();
+                                player.StateMachine.State = 7;
+                                player.Speed.Y = -140f;
+                                player.Speed.X = 390f;
+                                player.RefillDash();
                             }
                             else
                             {
-                                entity.StateMachine.State = 0;
-                                entity.Speed.Y = 400f;
-                                entity.RefillDash();
+                                player.StateMachine.State = 0;
+                                player.Speed.Y = 400f;
+                                player.RefillDash();
                             }
                             interacted = true;
                             Celeste.Freeze(0.04f);

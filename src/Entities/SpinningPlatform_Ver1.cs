@@ -105,10 +105,10 @@ namespace Celeste.Mod.MelbeRel.Entities
                 // throw threshold.
                 this.rotateSpeed = (this.target - this.sprite.Rotation) / 3f;
                 this.sprite.Rotation += this.rotateSpeed * Engine.DeltaTime * 60f;
-                Player entity = base.Scene.Tracker.GetEntity<Player>();
+                Player player = base.Scene.Tracker.GetEntity<Player>();
                 // Throws only fire while |rotateSpeed| exceeds 0.3, so only early in a swing; the
                 // gap must exceed 0.9 rad for any throw.
-                if (entity != null && entity.CollideCheck(this) && interacted == false)
+                if (player != null && player.CollideCheck(this) && interacted == false)
                 {
                     if (this.upsideDown == false)
                     {
@@ -116,10 +116,10 @@ namespace Celeste.Mod.MelbeRel.Entities
                         // percent of horizontal speed.
                         if (this.rotateSpeed < -0.3f)
                         {
-                            entity.StateMachine.State = 0;
-                            entity.Speed.Y = -400f;
-                            entity.Speed.X *= 1.2f;
-                            entity.RefillDash();
+                            player.StateMachine.State = 0;
+                            player.Speed.Y = -400f;
+                            player.Speed.X *= 1.2f;
+                            player.RefillDash();
                             Celeste.Freeze(0.04f);
                             interacted = true;
                             Audio.Play("event:/game/03_resort/door_wood_open", Position);
@@ -127,10 +127,10 @@ namespace Celeste.Mod.MelbeRel.Entities
                         // Positive speed swings out: set state 7 and send the player left at 390.
                         if (this.rotateSpeed > 0.3f)
                         {
-                            entity.StateMachine.State = 7;
-                            entity.Speed.Y = -140f;
-                            entity.Speed.X = -390f;
-                            entity.RefillDash();
+                            player.StateMachine.State = 7;
+                            player.Speed.Y = -140f;
+                            player.Speed.X = -390f;
+                            player.RefillDash();
                             Celeste.Freeze(0.04f);
                             interacted = true;
                             Audio.Play("event:/game/03_resort/door_wood_open", Position);
@@ -140,10 +140,10 @@ namespace Celeste.Mod.MelbeRel.Entities
                     {
                         if (this.rotateSpeed < -0.3f)
                         {
-                            entity.StateMachine.State = 7;
-                            entity.Speed.Y = -140f;
-                            entity.Speed.X = -390f;
-                            entity.RefillDash();
+                            player.StateMachine.State = 7;
+                            player.Speed.Y = -140f;
+                            player.Speed.X = -390f;
+                            player.RefillDash();
                             Celeste.Freeze(0.04f);
                             interacted = true;
                             Audio.Play("event:/game/03_resort/door_wood_open", Position);
@@ -152,9 +152,9 @@ namespace Celeste.Mod.MelbeRel.Entities
                         // keeps the current horizontal speed.
                         if (this.rotateSpeed > 0.3f)
                         {
-                            entity.StateMachine.State = 7;
-                            entity.Speed.Y = 400f;
-                            entity.RefillDash();
+                            player.StateMachine.State = 7;
+                            player.Speed.Y = 400f;
+                            player.RefillDash();
                             Celeste.Freeze(0.04f);
                             interacted = true;
                             Audio.Play("event:/game/03_resort/door_wood_open", Position);

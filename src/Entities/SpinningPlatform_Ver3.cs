@@ -111,9 +111,9 @@ namespace Celeste.Mod.MelbeRel.Entities
                 // 0.3 threshold.
                 this.rotateSpeed /= 1.6f;
                 this.sprite.Rotation += this.rotateSpeed * Engine.DeltaTime * 60f;
-                Player entity = base.Scene.Tracker.GetEntity<Player>();
+                Player player = base.Scene.Tracker.GetEntity<Player>();
                 // Throws only fire while |rotateSpeed| exceeds 0.3, so only early in a swing.
-                if (entity != null && entity.CollideCheck(this) && interacted == false)
+                if (player != null && player.CollideCheck(this) && interacted == false)
                 {
                     if (this.upsideDown == false)
                     {
@@ -121,10 +121,10 @@ namespace Celeste.Mod.MelbeRel.Entities
                         // percent of horizontal speed.
                         if (this.rotateSpeed < -0.3f)
                         {
-                            entity.StateMachine.State = 0;
-                            entity.Speed.Y = -400f;
-                            entity.Speed.X *= 1.2f;
-                            entity.RefillDash();
+                            player.StateMachine.State = 0;
+                            player.Speed.Y = -400f;
+                            player.Speed.X *= 1.2f;
+                            player.RefillDash();
                             Celeste.Freeze(0.04f);
                             interacted = true;
                             Audio.Play("event:/game/03_resort/door_wood_open", Position);
@@ -132,10 +132,10 @@ namespace Celeste.Mod.MelbeRel.Entities
                         // Positive speed swings out: set state 7 and send the player left at 390.
                         if (this.rotateSpeed > 0.3f)
                         {
-                            entity.StateMachine.State = 7;
-                            entity.Speed.Y = -140f;
-                            entity.Speed.X = -390f;
-                            entity.RefillDash();
+                            player.StateMachine.State = 7;
+                            player.Speed.Y = -140f;
+                            player.Speed.X = -390f;
+                            player.RefillDash();
                             Celeste.Freeze(0.04f);
                             interacted = true;
                             Audio.Play("event:/game/03_resort/door_wood_open", Position);
@@ -145,10 +145,10 @@ namespace Celeste.Mod.MelbeRel.Entities
                     {
                         if (this.rotateSpeed < -0.3f)
                         {
-                            entity.StateMachine.State = 7;
-                            entity.Speed.Y = -140f;
-                            entity.Speed.X = -390f;
-                            entity.RefillDash();
+                            player.StateMachine.State = 7;
+                            player.Speed.Y = -140f;
+                            player.Speed.X = -390f;
+                            player.RefillDash();
                             Celeste.Freeze(0.04f);
                             interacted = true;
                             Audio.Play("event:/game/03_resort/door_wood_open", Position);
@@ -157,9 +157,9 @@ namespace Celeste.Mod.MelbeRel.Entities
                         // keeps the current horizontal speed.
                         if (this.rotateSpeed > 0.3f)
                         {
-                            entity.StateMachine.State = 7;
-                            entity.Speed.Y = 400f;
-                            entity.RefillDash();
+                            player.StateMachine.State = 7;
+                            player.Speed.Y = 400f;
+                            player.RefillDash();
                             Celeste.Freeze(0.04f);
                             interacted = true;
                             Audio.Play("event:/game/03_resort/door_wood_open", Position);
