@@ -114,9 +114,9 @@ public class SpinningPlatformAlt_Ver1 : Entity
 					// near the end of a turn does nothing.
 					if (rotateSpeed < -0.3f)
 					{
-						// Raw state numbers: 7 is set for the sideways launch and 0 for the
+						// StLaunch is set for the sideways launch and StNormal for the
 						// vertical one.
-						player.StateMachine.State = 7;
+						player.StateMachine.State = Player.StLaunch;
 						player.Speed.Y = -140f;
 						player.Speed.X = 390f;
 						player.RefillDash();
@@ -127,7 +127,7 @@ public class SpinningPlatformAlt_Ver1 : Entity
 
 					if (rotateSpeed > 0.3f)
 					{
-						player.StateMachine.State = 0;
+						player.StateMachine.State = Player.StNormal;
 						player.Speed.Y = -400f;
 						player.Speed.X *= 1.2f;
 						player.RefillDash();
@@ -140,7 +140,7 @@ public class SpinningPlatformAlt_Ver1 : Entity
 				{
 					if (rotateSpeed < -0.3f)
 					{
-						player.StateMachine.State = 0;
+						player.StateMachine.State = Player.StNormal;
 						player.Speed.Y = 400f;
 						player.RefillDash();
 						Celeste.Freeze(0.04f);
@@ -150,7 +150,7 @@ public class SpinningPlatformAlt_Ver1 : Entity
 
 					if (rotateSpeed > 0.3f)
 					{
-						player.StateMachine.State = 7;
+						player.StateMachine.State = Player.StLaunch;
 						player.Speed.Y = -140f;
 						player.Speed.X = 390f;
 						player.RefillDash();

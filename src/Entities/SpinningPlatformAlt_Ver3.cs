@@ -115,9 +115,9 @@ public class SpinningPlatformAlt_Ver3 : Entity
 					// near this threshold.
 					if (rotateSpeed < -0.3f)
 					{
-						// Raw state numbers: 7 is set for the sideways launch and 0 for the
+						// StLaunch is set for the sideways launch and StNormal for the
 						// vertical one.
-						player.StateMachine.State = 7;
+						player.StateMachine.State = Player.StLaunch;
 						player.Speed.Y = -140f;
 						player.Speed.X = 390f;
 						player.RefillDash();
@@ -128,7 +128,7 @@ public class SpinningPlatformAlt_Ver3 : Entity
 
 					if (rotateSpeed > 0.3f)
 					{
-						player.StateMachine.State = 0;
+						player.StateMachine.State = Player.StNormal;
 						player.Speed.Y = -400f;
 						player.Speed.X *= 1.2f;
 						player.RefillDash();
@@ -141,7 +141,7 @@ public class SpinningPlatformAlt_Ver3 : Entity
 				{
 					if (rotateSpeed < -0.3f)
 					{
-						player.StateMachine.State = 0;
+						player.StateMachine.State = Player.StNormal;
 						player.Speed.Y = 400f;
 						player.RefillDash();
 						Celeste.Freeze(0.04f);
@@ -151,7 +151,7 @@ public class SpinningPlatformAlt_Ver3 : Entity
 
 					if (rotateSpeed > 0.3f)
 					{
-						player.StateMachine.State = 7;
+						player.StateMachine.State = Player.StLaunch;
 						player.Speed.Y = -140f;
 						player.Speed.X = 390f;
 						player.RefillDash();

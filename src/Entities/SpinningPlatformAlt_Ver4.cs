@@ -137,7 +137,7 @@ public class SpinningPlatformAlt_Ver4 : Entity
                     // state 7 with a fixed rightward and slight upward speed.
                     if (rotateSpeed < -0.3f && !this.interacted)
                     {
-                        player.StateMachine.State = 7;
+                        player.StateMachine.State = Player.StLaunch;
                         player.Speed.Y = -140f;
                         player.Speed.X = 390f;
                         player.RefillDash();
@@ -150,7 +150,7 @@ public class SpinningPlatformAlt_Ver4 : Entity
                     // scales horizontal speed.
                     if (rotateSpeed > 0.3f && !this.interacted)
                     {
-                        player.StateMachine.State = 0;
+                        player.StateMachine.State = Player.StNormal;
                         player.Speed.Y = -400f;
                         player.Speed.X *= 1.2f;
                         player.RefillDash();
@@ -165,7 +165,7 @@ public class SpinningPlatformAlt_Ver4 : Entity
                     // turning out sends the player right.
                     if (rotateSpeed < -0.3f && !this.interacted)
                     {
-                        player.StateMachine.State = 0;
+                        player.StateMachine.State = Player.StNormal;
                         player.Speed.Y = 400f;
                         player.RefillDash();
                         Celeste.Freeze(0.04f);
@@ -175,7 +175,7 @@ public class SpinningPlatformAlt_Ver4 : Entity
 
                     if (rotateSpeed > 0.3f && !this.interacted)
                     {
-                        player.StateMachine.State = 7;
+                        player.StateMachine.State = Player.StLaunch;
                         player.Speed.Y = -140f;
                         player.Speed.X = 390f;
                         player.RefillDash();

@@ -131,14 +131,14 @@ public class SpinningPlatformHalfturn_Ver1 : Entity
                         // half sends them sideways in state 7.
                         if (player.Position.X > this.Position.X)
                         {
-                            player.StateMachine.State = 0;
+                            player.StateMachine.State = Player.StNormal;
                             player.Speed.Y = -400f;
                             player.Speed.X *= 1.2f;
                             player.RefillDash();
                         }
                         else
                         {
-                            player.StateMachine.State = 7;
+                            player.StateMachine.State = Player.StLaunch;
                             player.Speed.Y = -140f;
                             player.Speed.X = 390f;
                             player.RefillDash();
@@ -154,14 +154,14 @@ public class SpinningPlatformHalfturn_Ver1 : Entity
                     {
                         if (player.Position.X < this.Position.X)
                         {
-                            player.StateMachine.State = 0;
+                            player.StateMachine.State = Player.StNormal;
                             player.Speed.Y = -400f;
                             player.Speed.X *= 1.2f;
                             player.RefillDash();
                         }
                         else
                         {
-                            player.StateMachine.State = 7;
+                            player.StateMachine.State = Player.StLaunch;
                             player.Speed.Y = -140f;
                             // Swinging the other way mirrors the sideways push to the left.
                             player.Speed.X = -390f;
@@ -179,14 +179,14 @@ public class SpinningPlatformHalfturn_Ver1 : Entity
                     {
                         if (player.Position.X > this.Position.X)
                         {
-                            player.StateMachine.State = 7;
+                            player.StateMachine.State = Player.StLaunch;
                             player.Speed.Y = -140f;
                             player.Speed.X = -390f;
                             player.RefillDash();
                         }
                         else
                         {
-                            player.StateMachine.State = 0;
+                            player.StateMachine.State = Player.StNormal;
                             player.Speed.Y = 400f;
                             player.RefillDash();
                         }
@@ -199,14 +199,14 @@ public class SpinningPlatformHalfturn_Ver1 : Entity
                     {
                         if (player.Position.X < this.Position.X)
                         {
-                            player.StateMachine.State = 7;
+                            player.StateMachine.State = Player.StLaunch;
                             player.Speed.Y = -140f;
                             player.Speed.X = 390f;
                             player.RefillDash();
                         }
                         else
                         {
-                            player.StateMachine.State = 0;
+                            player.StateMachine.State = Player.StNormal;
                             player.Speed.Y = 400f;
                             player.RefillDash();
                         }

@@ -137,14 +137,14 @@ public class SpinningPlatformHalfturn_Ver3 : Entity
                         // half sends them sideways in state 7.
                         if (player.Position.X > this.Position.X)
                         {
-                            player.StateMachine.State = 0;
+                            player.StateMachine.State = Player.StNormal;
                             player.Speed.Y = -400f;
                             player.Speed.X *= 1.2f;
                             player.RefillDash();
                         }
                         else
                         {
-                            player.StateMachine.State = 7;
+                            player.StateMachine.State = Player.StLaunch;
                             player.Speed.Y = -140f;
                             player.Speed.X = 390f;
                             player.RefillDash();
@@ -160,14 +160,14 @@ public class SpinningPlatformHalfturn_Ver3 : Entity
                     {
                         if (player.Position.X < this.Position.X)
                         {
-                            player.StateMachine.State = 0;
+                            player.StateMachine.State = Player.StNormal;
                             player.Speed.Y = -400f;
                             player.Speed.X *= 1.2f;
                             player.RefillDash();
                         }
                         else
                         {
-                            player.StateMachine.State = 7;
+                            player.StateMachine.State = Player.StLaunch;
                             player.Speed.Y = -140f;
                             // Swinging the other way mirrors the sideways push to the left.
                             player.Speed.X = -390f;
@@ -185,14 +185,14 @@ public class SpinningPlatformHalfturn_Ver3 : Entity
                     {
                         if (player.Position.X > this.Position.X)
                         {
-                            player.StateMachine.State = 7;
+                            player.StateMachine.State = Player.StLaunch;
                             player.Speed.Y = -140f;
                             player.Speed.X = -390f;
                             player.RefillDash();
                         }
                         else
                         {
-                            player.StateMachine.State = 0;
+                            player.StateMachine.State = Player.StNormal;
                             player.Speed.Y = 400f;
                             player.RefillDash();
                         }
@@ -205,14 +205,14 @@ public class SpinningPlatformHalfturn_Ver3 : Entity
                     {
                         if (player.Position.X < this.Position.X)
                         {
-                            player.StateMachine.State = 7;
+                            player.StateMachine.State = Player.StLaunch;
                             player.Speed.Y = -140f;
                             player.Speed.X = 390f;
                             player.RefillDash();
                         }
                         else
                         {
-                            player.StateMachine.State = 0;
+                            player.StateMachine.State = Player.StNormal;
                             player.Speed.Y = 400f;
                             player.RefillDash();
                         }

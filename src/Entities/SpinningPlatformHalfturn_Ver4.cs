@@ -126,14 +126,14 @@ namespace Celeste.Mod.MelbeRel.Entities
                         {
                             if (player.Position.X > this.Position.X)
                             {
-                                player.StateMachine.State = 0;
+                                player.StateMachine.State = Player.StNormal;
                                 player.Speed.Y = -400f;
                                 player.Speed.X *= 1.2f;
                                 player.RefillDash();
                             }
                             else
                             {
-                                player.StateMachine.State = 7;
+                                player.StateMachine.State = Player.StLaunch;
                                 player.Speed.Y = -140f;
                                 player.Speed.X = 390f;
                                 player.RefillDash();
@@ -148,14 +148,14 @@ namespace Celeste.Mod.MelbeRel.Entities
                         {
                             if (player.Position.X < this.Position.X)
                             {
-                                player.StateMachine.State = 0;
+                                player.StateMachine.State = Player.StNormal;
                                 player.Speed.Y = -400f;
                                 player.Speed.X *= 1.2f;
                                 player.RefillDash();
                             }
                             else
                             {
-                                player.StateMachine.State = 7;
+                                player.StateMachine.State = Player.StLaunch;
                                 player.Speed.Y = -140f;
                                 player.Speed.X = -390f;
                                 player.RefillDash();
@@ -173,14 +173,14 @@ namespace Celeste.Mod.MelbeRel.Entities
                         {
                             if (player.Position.X > this.Position.X)
                             {
-                                player.StateMachine.State = 7;
+                                player.StateMachine.State = Player.StLaunch;
                                 player.Speed.Y = -140f;
                                 player.Speed.X = -390f;
                                 player.RefillDash();
                             }
                             else
                             {
-                                player.StateMachine.State = 0;
+                                player.StateMachine.State = Player.StNormal;
                                 player.Speed.Y = 400f;
                                 player.RefillDash();
                             }
@@ -192,14 +192,14 @@ namespace Celeste.Mod.MelbeRel.Entities
                         {
                             if (player.Position.X < this.Position.X)
                             {
-                                player.StateMachine.State = 7;
+                                player.StateMachine.State = Player.StLaunch;
                                 player.Speed.Y = -140f;
                                 player.Speed.X = 390f;
                                 player.RefillDash();
                             }
                             else
                             {
-                                player.StateMachine.State = 0;
+                                player.StateMachine.State = Player.StNormal;
                                 player.Speed.Y = 400f;
                                 player.RefillDash();
                             }

@@ -116,7 +116,7 @@ namespace Celeste.Mod.MelbeRel.Entities
                         // percent of horizontal speed.
                         if (this.rotateSpeed < -0.3f)
                         {
-                            player.StateMachine.State = 0;
+                            player.StateMachine.State = Player.StNormal;
                             player.Speed.Y = -400f;
                             player.Speed.X *= 1.2f;
                             player.RefillDash();
@@ -127,7 +127,7 @@ namespace Celeste.Mod.MelbeRel.Entities
                         // Positive speed swings out: set state 7 and send the player left at 390.
                         if (this.rotateSpeed > 0.3f)
                         {
-                            player.StateMachine.State = 7;
+                            player.StateMachine.State = Player.StLaunch;
                             player.Speed.Y = -140f;
                             player.Speed.X = -390f;
                             player.RefillDash();
@@ -140,7 +140,7 @@ namespace Celeste.Mod.MelbeRel.Entities
                     {
                         if (this.rotateSpeed < -0.3f)
                         {
-                            player.StateMachine.State = 7;
+                            player.StateMachine.State = Player.StLaunch;
                             player.Speed.Y = -140f;
                             player.Speed.X = -390f;
                             player.RefillDash();
@@ -152,7 +152,7 @@ namespace Celeste.Mod.MelbeRel.Entities
                         // keeps the current horizontal speed.
                         if (this.rotateSpeed > 0.3f)
                         {
-                            player.StateMachine.State = 7;
+                            player.StateMachine.State = Player.StLaunch;
                             player.Speed.Y = 400f;
                             player.RefillDash();
                             Celeste.Freeze(0.04f);

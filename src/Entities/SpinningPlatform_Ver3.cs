@@ -121,7 +121,7 @@ namespace Celeste.Mod.MelbeRel.Entities
                         // percent of horizontal speed.
                         if (this.rotateSpeed < -0.3f)
                         {
-                            player.StateMachine.State = 0;
+                            player.StateMachine.State = Player.StNormal;
                             player.Speed.Y = -400f;
                             player.Speed.X *= 1.2f;
                             player.RefillDash();
@@ -132,7 +132,7 @@ namespace Celeste.Mod.MelbeRel.Entities
                         // Positive speed swings out: set state 7 and send the player left at 390.
                         if (this.rotateSpeed > 0.3f)
                         {
-                            player.StateMachine.State = 7;
+                            player.StateMachine.State = Player.StLaunch;
                             player.Speed.Y = -140f;
                             player.Speed.X = -390f;
                             player.RefillDash();
@@ -145,7 +145,7 @@ namespace Celeste.Mod.MelbeRel.Entities
                     {
                         if (this.rotateSpeed < -0.3f)
                         {
-                            player.StateMachine.State = 7;
+                            player.StateMachine.State = Player.StLaunch;
                             player.Speed.Y = -140f;
                             player.Speed.X = -390f;
                             player.RefillDash();
@@ -157,7 +157,7 @@ namespace Celeste.Mod.MelbeRel.Entities
                         // keeps the current horizontal speed.
                         if (this.rotateSpeed > 0.3f)
                         {
-                            player.StateMachine.State = 7;
+                            player.StateMachine.State = Player.StLaunch;
                             player.Speed.Y = 400f;
                             player.RefillDash();
                             Celeste.Freeze(0.04f);

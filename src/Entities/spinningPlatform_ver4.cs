@@ -94,7 +94,7 @@ namespace Celeste.Mod.MelbeRel.Entities {
                         // A negative rotateSpeed means the platform is swinging back to 0; with a
                         // right-side-up platform that flings the player straight up.
                         if (rotateSpeed < -0.3f) {
-                            player.StateMachine.State = 0;
+                            player.StateMachine.State = Player.StNormal;
                             player.Speed.Y = -400f;
                             player.Speed.X *= 1.2f;
                             player.RefillDash();
@@ -106,7 +106,7 @@ namespace Celeste.Mod.MelbeRel.Entities {
                         if (rotateSpeed > 0.3f) {
                             // State 7 is set along with a fixed leftward speed in both directions
                             // of the upside-down case too.
-                            player.StateMachine.State = 7;
+                            player.StateMachine.State = Player.StLaunch;
                             player.Speed.Y = -140f;
                             player.Speed.X = -390f;
                             player.RefillDash();
@@ -117,7 +117,7 @@ namespace Celeste.Mod.MelbeRel.Entities {
 
                     } else {
                         if (rotateSpeed < -0.3f) {
-                            player.StateMachine.State = 7;
+                            player.StateMachine.State = Player.StLaunch;
                             player.Speed.Y = -140f;
                             player.Speed.X = -390f;
                             player.RefillDash();
@@ -126,7 +126,7 @@ namespace Celeste.Mod.MelbeRel.Entities {
                             Audio.Play("event:/game/03_resort/door_wood_open", Position);
                         }
                         if (rotateSpeed > 0.3f) {
-                            player.StateMachine.State = 7;
+                            player.StateMachine.State = Player.StLaunch;
                             // Positive Y points down, so this drives the player downward.
                             player.Speed.Y = 400f;
                             player.RefillDash();
