@@ -249,7 +249,7 @@ public class SpinningPlatformAlt_Ver4 : Entity
         }
         // Moves the arrow 32 pixels along its own facing: at 90 degrees this adds (32, 0), at 0
         // degrees (0, -32).
-        this.arrowsprite.RenderPosition += new Vector2(((float)Math.Sin((double)arrowsprite.Rotation) * 32), -((float)Math.Cos((double)arrowsprite.Rotation) * 32));
+        this.arrowsprite.RenderPosition += new Vector2(((float)Math.Sin(arrowsprite.Rotation) * 32), -((float)Math.Cos(arrowsprite.Rotation) * 32));
         arrowsprite.Render();
     }
 }

@@ -223,7 +223,7 @@ namespace Celeste.Mod.MelbeRel.Entities
             byte r = Convert.ToByte(hex.Substring(0, 2), 16);
             byte g = Convert.ToByte(hex.Substring(2, 2), 16);
             byte b = Convert.ToByte(hex.Substring(4, 2), 16);
-            return new Color((int)r, (int)g, (int)b);
+            return new Color(r, g, b);
         }
         public override void Render()
         {
