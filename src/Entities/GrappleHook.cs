@@ -36,7 +36,7 @@ public class GrappleHook : Weapon {
         Depth = -50000;
     }
     private IEnumerator RunLoop() {
-        Vector2 speed = Vector2.Zero;
+        Vector2 targetOffset = Vector2.Zero;
         Entity hit = null;
         Entity hitGlider = null;
         Entity hitWarp = null;
@@ -156,7 +156,7 @@ public class GrappleHook : Weapon {
                                 flying = false;
                                 // The offset from the target is stored so that the hook stays
                                 // pinned to the same spot while the target moves.
-                                speed = Position - hit.Position;
+                                targetOffset = Position - hit.Position;
                                 maxDistance = Vector2.Distance(Position, player.Position);
                                 state = 2;
                                 // Pushes the hook 9 pixels further along its flight so it sits
@@ -187,7 +187,7 @@ public class GrappleHook : Weapon {
                                 hit = null;
                                 hitWarp = null;
                                 flying = false;
-                                speed = Position - hitGlider.Position;
+                                targetOffset = Position - hitGlider.Position;
                                 maxDistance = Vector2.Distance(Position, player.Position);
                                 state = 2;
                                 Position.X += (float)Math.Cos(sprite.Rotation) * 9f;
@@ -279,7 +279,7 @@ public class GrappleHook : Weapon {
                                 hitGlider = null;
                                 buffered = false;
                                 flying = false;
-                                speed = Position - hitWarp.Position;
+                                targetOffset = Position - hitWarp.Position;
                                 maxDistance = Vector2.Distance(Position, player.Position);
                                 state = 2;
                                 Position.X += (float)Math.Cos(sprite.Rotation) * 9f;
@@ -317,7 +317,7 @@ public class GrappleHook : Weapon {
                         }
                     } else {
                         if (hit != null) {
-                            Position = hit.Position + speed;
+                            Position = hit.Position + targetOffset;
                             // An anchor point releases on its own once the player is within 24
                             // pixels of it.
                             if (hit is GrappleHookPoint && Vector2.Distance(new Vector2(Position.X, Position.Y - 10), player.Position) <= 24f) {
@@ -325,24 +325,24 @@ public class GrappleHook : Weapon {
                             }
                         } else {
                             if (hitGlider != null) {
-                                Position = hitGlider.Position + speed;
+                                Position = hitGlider.Position + targetOffset;
                                 if ((MInput.Mouse.CheckRightButton || WeaponryAPIModule.Settings.RightClickAlternative)) {
                                     // Right click moves the player 20 * DeltaTime of the way
                                     // toward the hook each frame, about a third at 60 fps. The
                                     // step is clamped to 1 so it never overshoots.
-                                    Vector2 val = Vector2.Lerp(player.Position, Position, MathHelper.Clamp(20f * Engine.DeltaTime, 0f, 1f)) - player.Position;
-                                    player.MoveH(val.X);
-                                    player.MoveV(val.Y);
+                                    Vector2 pullStep = Vector2.Lerp(player.Position, Position, MathHelper.Clamp(20f * Engine.DeltaTime, 0f, 1f)) - player.Position;
+                                    player.MoveH(pullStep.X);
+                                    player.MoveV(pullStep.Y);
                                 }
                             } else if (hitWarp != null) {
                                 if (MInput.Mouse.CheckRightButton || WeaponryAPIModule.Settings.RightClickAlternative)
                                     hitWarp.Position = Vector2.Lerp(hitWarp.Position, player.Position, MathHelper.Clamp(8f * Engine.DeltaTime, 0f, 1f));
-                                Position = hitWarp.Position + speed;
+                                Position = hitWarp.Position + targetOffset;
                             } else if (buffered) {
                                 if ((MInput.Mouse.CheckRightButton || WeaponryAPIModule.Settings.RightClickAlternative)) {
-                                    Vector2 val = Vector2.Lerp(player.Position, Position, MathHelper.Clamp(20f * Engine.DeltaTime, 0f, 1f)) - player.Position;
-                                    player.MoveH(val.X);
-                                    player.MoveV(val.Y);
+                                    Vector2 pullStep = Vector2.Lerp(player.Position, Position, MathHelper.Clamp(20f * Engine.DeltaTime, 0f, 1f)) - player.Position;
+                                    player.MoveH(pullStep.X);
+                                    player.MoveV(pullStep.Y);
                                 }
                             }
                             // The hook releases once the player reaches it. The point is measured
@@ -374,8 +374,8 @@ public class GrappleHook : Weapon {
                             maxDistance -= 4 * Engine.DeltaTime * 60f;
                             if (maxDistance < 1f) maxDistance = 1f; 
                         }
-                        Vector2 normDistance = player.Position - Position;  
-                        float dist = normDistance.Length();
+                        Vector2 hookToPlayer = player.Position - Position;  
+                        float dist = hookToPlayer.Length();
                         // An enemy closer than 28 pixels takes 10 melee damage while right click
                         // is held, and then the hook detaches.
                         if (dist < 28 && hitGlider is Enemy enemy && (MInput.Mouse.CheckRightButton || WeaponryAPIModule.Settings.RightClickAlternative)) {
@@ -386,11 +386,11 @@ public class GrappleHook : Weapon {
                         // hook and then damped by about 3% per frame. A player nearly at rest who
                         // holds right click gets the stronger pull of 100.
                         if (dist > maxDistance) {
-                            Vector2 val2 = Calc.SafeNormalize(normDistance);
+                            Vector2 ropeDirection = Calc.SafeNormalize(hookToPlayer);
                             if (Math.Abs(player.Speed.X) + Math.Abs(player.Speed.Y) < 6f && (MInput.Mouse.CheckRightButton || WeaponryAPIModule.Settings.RightClickAlternative)) {
-                                player.Speed -= val2 * 100f * Engine.DeltaTime * 60f;
+                                player.Speed -= ropeDirection * 100f * Engine.DeltaTime * 60f;
                             } else {
-                                player.Speed -= val2 * 40f * Engine.DeltaTime * 60f;
+                                player.Speed -= ropeDirection * 40f * Engine.DeltaTime * 60f;
                             }
                             player.Speed /= 0.03f * Engine.DeltaTime * 60f + 1f;
                         }
