@@ -38,15 +38,15 @@ public class GrappleHook : Weapon {
     private IEnumerator RunLoop() {
         Vector2 targetOffset = Vector2.Zero;
         Entity hit = null;
-        Entity hitGlider = null;
-        Entity hitWarp = null;
-        Entity hitGoal = null;
-        bool buffered = false;
+        Entity hitEnemy = null;
+        Entity hitCarryable = null;
+        Entity hitRangeTarget = null;
+        bool hitInRange = false;
         // The player and level are read once when the coroutine first runs. A player who is
         // removed and re-added later is not picked up again.
         Player player = Scene.Tracker.GetEntity<Player>();
         Level level = Scene as Level;
-        bool isActive = true;
+        bool throwArmed = true;
         while (true) {
         Vector2 mousePosition = Cursor.MousePosition;
              if (state == 0) {
@@ -54,12 +54,12 @@ public class GrappleHook : Weapon {
                      Position = player.Position;
                      Position.Y -= 7;
                      // Pressing arms a throw, and releasing performs it. Left click clears
-                     // isActive, so a press that overlaps firing the hook does not also throw.
+                     // throwArmed, so a press that overlaps firing the hook does not also throw.
                      if (((MInput.Mouse.PressedRightButton || WeaponryAPIModule.Settings.RightClickAlternative.Pressed) && player.Dashes > 0)&& player != null) {
                         Audio.Play("event:/melberel_unsheath_hookpoint");
-                        isActive=true;
+                        throwArmed=true;
                      }
-                     if (((MInput.Mouse.ReleasedRightButton || WeaponryAPIModule.Settings.RightClickAlternative.Released) && player.Dashes > 0) && isActive && player != null) {
+                     if (((MInput.Mouse.ReleasedRightButton || WeaponryAPIModule.Settings.RightClickAlternative.Released) && player.Dashes > 0) && throwArmed && player != null) {
                          Audio.Play("event:/melberel_release_hookpoint");
                          var h = new GrappleHookPoint(new EntityData(), Vector2.Zero);
                          h.Position = player.Position;
@@ -85,7 +85,7 @@ public class GrappleHook : Weapon {
                      if ((MInput.Mouse.PressedLeftButton || WeaponryAPIModule.Settings.LeftClickAlternative.Pressed) && player.StateMachine.State != Player.StDreamDash) {
                         state = 1;
                         sprite.Rotation = Calc.Angle(player.Position, new Vector2(mousePosition.X, mousePosition.Y + 8f));
-                        isActive = false;
+                        throwArmed = false;
                     }
                 }
             }
@@ -93,7 +93,7 @@ public class GrappleHook : Weapon {
                 bool flying = true;
                 float travel = 0f;
                 glider = null;
-                hitGoal = null;
+                hitRangeTarget = null;
                 while (flying) {
                     // Leaving the state during a cutscene does not end this inner loop. It stops
                     // only after a hit or once the travel limit is reached.
@@ -151,8 +151,8 @@ public class GrappleHook : Weapon {
                             }
                             
                             if (hit != null) {
-                                hitGlider = null;
-                                hitWarp = null;
+                                hitEnemy = null;
+                                hitCarryable = null;
                                 flying = false;
                                 // The offset from the target is stored so that the hook stays
                                 // pinned to the same spot while the target moves.
@@ -171,23 +171,23 @@ public class GrappleHook : Weapon {
                             // range, then carryables. Each later match clears the earlier targets,
                             // so the last match takes priority.
                             try {
-                                hitGlider = CollideFirst<FinalBoss>(Position);
-                                if (hitGlider == null) hitGlider = CollideFirst<FlyFeather>(Position);
-                                if (hitGlider == null) {
+                                hitEnemy = CollideFirst<FinalBoss>(Position);
+                                if (hitEnemy == null) hitEnemy = CollideFirst<FlyFeather>(Position);
+                                if (hitEnemy == null) {
                                     foreach (Entity en in Scene.Entities) {
                                         if (en is Enemy && en.Collider.Collide(Position)) {
-                                            hitGlider = en;
+                                            hitEnemy = en;
                                             break;
                                         }
                                     }
                                 }
                             } catch {}
 
-                            if (hitGlider != null) {
+                            if (hitEnemy != null) {
                                 hit = null;
-                                hitWarp = null;
+                                hitCarryable = null;
                                 flying = false;
-                                targetOffset = Position - hitGlider.Position;
+                                targetOffset = Position - hitEnemy.Position;
                                 maxDistance = Vector2.Distance(Position, player.Position);
                                 state = 2;
                                 Position.X += (float)Math.Cos(sprite.Rotation) * 9f;
@@ -198,44 +198,44 @@ public class GrappleHook : Weapon {
                             // These are distance checks against entity positions with a radius of
                             // 10 or 15, not collider checks. Refills are collected right away and
                             // do not latch.
-                            buffered = false;
+                            hitInRange = false;
                             try {
                                 foreach (Entity en in level.Entities) {
                                     if (en is Booster b) {
                                         if (Vector2.Distance(b.Position, Position) <= 10){
-                                            buffered = true;
-                                            hitGoal = en;
+                                            hitInRange = true;
+                                            hitRangeTarget = en;
                                             flying = false;
                                         }
                                     } if (en is BadelineBoost bb) {
                                         if (Vector2.Distance(bb.Position, Position) <= 15){
-                                            buffered = true;
-                                            hitGoal = en;
+                                            hitInRange = true;
+                                            hitRangeTarget = en;
                                             flying = false;
                                         }
                                     } if (en is FlingBird fbb) {
                                         if (Vector2.Distance(fbb.Position, Position) <= 10){
-                                            buffered = true;
-                                            hitGoal = en;
+                                            hitInRange = true;
+                                            hitRangeTarget = en;
                                             flying = false;
                                         }
                                     } if (en is Bumper bbb) {
                                         if (Vector2.Distance(bbb.Position, Position) <= 15){
-                                            buffered = true;
+                                            hitInRange = true;
                                             flying = false;
-                                            hitGoal = en;
+                                            hitRangeTarget = en;
                                         }
                                     } if (en is Snowball sn) {
                                         if (Vector2.Distance(sn.Position, Position) <= 15){
-                                            buffered = true;
+                                            hitInRange = true;
                                             flying = false;
-                                            hitGoal = en;
+                                            hitRangeTarget = en;
                                         }
                                     } if (en is Puffer p) {
                                         if (Vector2.Distance(p.Position, Position) <= 15){
-                                            buffered = true;
+                                            hitInRange = true;
                                             flying = false;
-                                            hitGoal = en;
+                                            hitRangeTarget = en;
                                         }
                                     } if (en is Refill r) {
                                         if (Vector2.Distance(r.Position, Position) <= 15 && r.respawnTimer <= 0){
@@ -243,18 +243,18 @@ public class GrappleHook : Weapon {
                                         }
                                     } if (en is WarpHook wh) {
                                         if (Vector2.Distance(wh.Position, Position) <= 15){
-                                            buffered = true;
+                                            hitInRange = true;
                                             flying = false;
-                                            hitGoal = en;
+                                            hitRangeTarget = en;
                                         }
                                     }
                                 }
                             } catch {}
 
-                            if (buffered) {
+                            if (hitInRange) {
                                 hit = null;
-                                hitWarp = null;
-                                hitGlider = null;
+                                hitCarryable = null;
+                                hitEnemy = null;
                                 flying = false;
                                 // No offset is stored for range targets. The hook stays where it
                                 // landed, and the player is pulled toward that point.
@@ -266,20 +266,20 @@ public class GrappleHook : Weapon {
                             }
 
 
-                            // Carryables and seekers become hitWarp, which holding right click
+                            // Carryables and seekers become hitCarryable, which holding right click
                             // pulls toward the player.
                             try {
-                                hitWarp = CollideFirst<TheoCrystal>(Position);
-                                if (hitWarp == null) hitWarp = CollideFirst<Seeker>(Position);
-                                if (hitWarp == null) hitWarp = CollideFirst<Glider>(Position);
+                                hitCarryable = CollideFirst<TheoCrystal>(Position);
+                                if (hitCarryable == null) hitCarryable = CollideFirst<Seeker>(Position);
+                                if (hitCarryable == null) hitCarryable = CollideFirst<Glider>(Position);
                             } catch {}
 
-                            if (hitWarp != null) {
+                            if (hitCarryable != null) {
                                 hit = null;
-                                hitGlider = null;
-                                buffered = false;
+                                hitEnemy = null;
+                                hitInRange = false;
                                 flying = false;
-                                targetOffset = Position - hitWarp.Position;
+                                targetOffset = Position - hitCarryable.Position;
                                 maxDistance = Vector2.Distance(Position, player.Position);
                                 state = 2;
                                 Position.X += (float)Math.Cos(sprite.Rotation) * 9f;
@@ -324,8 +324,8 @@ public class GrappleHook : Weapon {
                                 state = 0;
                             }
                         } else {
-                            if (hitGlider != null) {
-                                Position = hitGlider.Position + targetOffset;
+                            if (hitEnemy != null) {
+                                Position = hitEnemy.Position + targetOffset;
                                 if ((MInput.Mouse.CheckRightButton || WeaponryAPIModule.Settings.RightClickAlternative)) {
                                     // Right click moves the player 20 * DeltaTime of the way
                                     // toward the hook each frame, about a third at 60 fps. The
@@ -334,11 +334,11 @@ public class GrappleHook : Weapon {
                                     player.MoveH(pullStep.X);
                                     player.MoveV(pullStep.Y);
                                 }
-                            } else if (hitWarp != null) {
+                            } else if (hitCarryable != null) {
                                 if (MInput.Mouse.CheckRightButton || WeaponryAPIModule.Settings.RightClickAlternative)
-                                    hitWarp.Position = Vector2.Lerp(hitWarp.Position, player.Position, MathHelper.Clamp(8f * Engine.DeltaTime, 0f, 1f));
-                                Position = hitWarp.Position + targetOffset;
-                            } else if (buffered) {
+                                    hitCarryable.Position = Vector2.Lerp(hitCarryable.Position, player.Position, MathHelper.Clamp(8f * Engine.DeltaTime, 0f, 1f));
+                                Position = hitCarryable.Position + targetOffset;
+                            } else if (hitInRange) {
                                 if ((MInput.Mouse.CheckRightButton || WeaponryAPIModule.Settings.RightClickAlternative)) {
                                     Vector2 pullStep = Vector2.Lerp(player.Position, Position, MathHelper.Clamp(20f * Engine.DeltaTime, 0f, 1f)) - player.Position;
                                     player.MoveH(pullStep.X);
@@ -378,7 +378,7 @@ public class GrappleHook : Weapon {
                         float dist = hookToPlayer.Length();
                         // An enemy closer than 28 pixels takes 10 melee damage while right click
                         // is held, and then the hook detaches.
-                        if (dist < 28 && hitGlider is Enemy enemy && (MInput.Mouse.CheckRightButton || WeaponryAPIModule.Settings.RightClickAlternative)) {
+                        if (dist < 28 && hitEnemy is Enemy enemy && (MInput.Mouse.CheckRightButton || WeaponryAPIModule.Settings.RightClickAlternative)) {
                             enemy.Damage(this, 10, WeaponryAPI.Enemy.DamageType.Melee);
                             state = 0;
                         }
@@ -396,7 +396,7 @@ public class GrappleHook : Weapon {
                         }
                         // At minimum length and close range the hook releases. This does not apply
                         // to enemies, which are released by the strike instead.
-                        if (maxDistance <= 1f && dist < 20f && hitGlider is not Enemy) {
+                        if (maxDistance <= 1f && dist < 20f && hitEnemy is not Enemy) {
                             state = 0;
                             if (Math.Abs(player.Speed.X) > 20f)
                                 player.Speed.X *= 0.1f * Engine.DeltaTime * 60f + 1f;
@@ -407,13 +407,13 @@ public class GrappleHook : Weapon {
                     // running.
                     if (hit != null && !Scene.Entities.Contains(hit))
                         hit = null;
-                    if (hitGlider != null && !Scene.Entities.Contains(hitGlider))
-                        hitGlider = null;
-                    if (hitWarp != null && !Scene.Entities.Contains(hitWarp))
-                        hitWarp = null;
-                    if (hitGoal != null && !Scene.Entities.Contains(hitGoal))
-                        hitGoal = null;
-                    if (hit == null && hitGlider == null && hitWarp == null && hitGoal == null) {
+                    if (hitEnemy != null && !Scene.Entities.Contains(hitEnemy))
+                        hitEnemy = null;
+                    if (hitCarryable != null && !Scene.Entities.Contains(hitCarryable))
+                        hitCarryable = null;
+                    if (hitRangeTarget != null && !Scene.Entities.Contains(hitRangeTarget))
+                        hitRangeTarget = null;
+                    if (hit == null && hitEnemy == null && hitCarryable == null && hitRangeTarget == null) {
                         state = 0;
                     }
                 }
