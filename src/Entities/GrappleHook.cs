@@ -61,24 +61,24 @@ public class GrappleHook : Weapon {
                      }
                      if (((MInput.Mouse.ReleasedRightButton || WeaponryAPIModule.Settings.RightClickAlternative.Released) && player.Dashes > 0) && throwArmed && player != null) {
                          Audio.Play("event:/melberel_release_hookpoint");
-                         var h = new GrappleHookPoint(new EntityData(), Vector2.Zero);
-                         h.Position = player.Position;
+                         var anchor = new GrappleHookPoint(new EntityData(), Vector2.Zero);
+                         anchor.Position = player.Position;
                          // The aim point is the cursor moved down 8, which matches the aim used
                          // for the hook itself.
                          float hookAngle = Calc.Angle(player.Position, new Vector2(mousePosition.X, mousePosition.Y + 8));
                          // The launch velocity is 400 toward the cursor plus the player's own
                          // speed. For example, aiming straight right while running at 90 gives
                          // (490, 0).
-                         h.Speed = new Vector2((float)Math.Cos(hookAngle), (float)Math.Sin(hookAngle)) * 400f + player.Speed;
-                         h.gravity = 100f;
+                         anchor.Speed = new Vector2((float)Math.Cos(hookAngle), (float)Math.Sin(hookAngle)) * 400f + player.Speed;
+                         anchor.gravity = 100f;
                          // The anchor lives for 3 seconds. Negative life (the anchor's default)
                          // would keep it indefinitely.
-                         h.life = 3f;
-                         level.Add(h);
+                         anchor.life = 3f;
+                         level.Add(anchor);
                          // Each throw costs one dash, and the Dashes > 0 check above means it
                          // never goes below zero.
                          player.Dashes--;
-                         h = null;
+                         anchor = null;
                      }
                      // The hook cannot be fired during a dream dash. The rotation fixed here is
                      // the flight direction for the whole throw.
@@ -121,16 +121,16 @@ public class GrappleHook : Weapon {
                             // through CollideFirst. An earlier match is overwritten by a later
                             // list, so the last matching type wins.
                             if (hit == null) {
-                                foreach (DustRotateSpinner dd in Scene.Entities.FindAll<DustRotateSpinner>()) {
-                                    if (dd.CollidePoint(Position)) {
-                                        hit = dd;
+                                foreach (DustRotateSpinner rotateSpinner in Scene.Entities.FindAll<DustRotateSpinner>()) {
+                                    if (rotateSpinner.CollidePoint(Position)) {
+                                        hit = rotateSpinner;
                                         break;
                                     }
                                 }
 
-                                foreach (DustTrackSpinner ds in Scene.Entities.FindAll<DustTrackSpinner>()) {
-                                    if (ds.CollidePoint(Position)) {
-                                        hit = ds;
+                                foreach (DustTrackSpinner trackSpinner in Scene.Entities.FindAll<DustTrackSpinner>()) {
+                                    if (trackSpinner.CollidePoint(Position)) {
+                                        hit = trackSpinner;
                                         break;
                                     }
                                 }
@@ -201,48 +201,48 @@ public class GrappleHook : Weapon {
                             hitInRange = false;
                             try {
                                 foreach (Entity en in level.Entities) {
-                                    if (en is Booster b) {
-                                        if (Vector2.Distance(b.Position, Position) <= 10){
+                                    if (en is Booster booster) {
+                                        if (Vector2.Distance(booster.Position, Position) <= 10){
                                             hitInRange = true;
                                             hitRangeTarget = en;
                                             flying = false;
                                         }
-                                    } if (en is BadelineBoost bb) {
-                                        if (Vector2.Distance(bb.Position, Position) <= 15){
+                                    } if (en is BadelineBoost badelineBoost) {
+                                        if (Vector2.Distance(badelineBoost.Position, Position) <= 15){
                                             hitInRange = true;
                                             hitRangeTarget = en;
                                             flying = false;
                                         }
-                                    } if (en is FlingBird fbb) {
-                                        if (Vector2.Distance(fbb.Position, Position) <= 10){
+                                    } if (en is FlingBird flingBird) {
+                                        if (Vector2.Distance(flingBird.Position, Position) <= 10){
                                             hitInRange = true;
                                             hitRangeTarget = en;
                                             flying = false;
                                         }
-                                    } if (en is Bumper bbb) {
-                                        if (Vector2.Distance(bbb.Position, Position) <= 15){
+                                    } if (en is Bumper bumper) {
+                                        if (Vector2.Distance(bumper.Position, Position) <= 15){
                                             hitInRange = true;
                                             flying = false;
                                             hitRangeTarget = en;
                                         }
-                                    } if (en is Snowball sn) {
-                                        if (Vector2.Distance(sn.Position, Position) <= 15){
+                                    } if (en is Snowball snowball) {
+                                        if (Vector2.Distance(snowball.Position, Position) <= 15){
                                             hitInRange = true;
                                             flying = false;
                                             hitRangeTarget = en;
                                         }
-                                    } if (en is Puffer p) {
-                                        if (Vector2.Distance(p.Position, Position) <= 15){
+                                    } if (en is Puffer puffer) {
+                                        if (Vector2.Distance(puffer.Position, Position) <= 15){
                                             hitInRange = true;
                                             flying = false;
                                             hitRangeTarget = en;
                                         }
-                                    } if (en is Refill r) {
-                                        if (Vector2.Distance(r.Position, Position) <= 15 && r.respawnTimer <= 0){
-                                            r.OnPlayer(player);
+                                    } if (en is Refill refill) {
+                                        if (Vector2.Distance(refill.Position, Position) <= 15 && refill.respawnTimer <= 0){
+                                            refill.OnPlayer(player);
                                         }
-                                    } if (en is WarpHook wh) {
-                                        if (Vector2.Distance(wh.Position, Position) <= 15){
+                                    } if (en is WarpHook warpHook) {
+                                        if (Vector2.Distance(warpHook.Position, Position) <= 15){
                                             hitInRange = true;
                                             flying = false;
                                             hitRangeTarget = en;
