@@ -365,7 +365,7 @@ public class GrappleHook : Weapon {
                         if (player.Speed.Y > 0.0f) {
                             // While falling, horizontal speed is nudged a little in its current
                             // direction to keep the swing going.
-                            player.Speed.X += (float)Math.Sign(player.Speed.X) * 0.1f;
+                            player.Speed.X += Math.Sign(player.Speed.X) * 0.1f;
                         }
 
                         if ((MInput.Mouse.CheckRightButton || WeaponryAPIModule.Settings.RightClickAlternative) && hit != null) {
