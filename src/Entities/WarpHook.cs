@@ -27,10 +27,10 @@ public class WarpHook : Entity
         Add(new BloomPoint(1f, 20f));
         for (int i = 0; i < nodes.Length; i++)
         {
-            Vector2 vector = nodes[i];
+            Vector2 node = nodes[i];
             // BloomPoint positions are relative to the entity, so each node is shifted by
             // Position; a node 32 px right of the hook gets (32, 0).
-            Add(new BloomPoint(vector - Position, 1f, 20f));
+            Add(new BloomPoint(node - Position, 1f, 20f));
         }
     }
 
@@ -39,24 +39,24 @@ public class WarpHook : Entity
         base.Render();
         for (int i = 0; i < nodes.Length; i++)
         {
-            Vector2 vector = nodes[i];
+            Vector2 node = nodes[i];
             // The first segment starts at the hook itself, and every later one starts at the
             // previous node, so nodes form a path and not a star.
             if (i == 0)
             {
-                Draw.Line(Position, vector, Color.Orange * 0.8f, 2f);
-                Draw.Line(Position, vector, Color.LightGoldenrodYellow * 0.8f, 2f);
-                Draw.Line(Position, vector, Color.Orange * 0.5f, 5f);
-                Draw.Line(Position, vector, Color.LightGoldenrodYellow);
+                Draw.Line(Position, node, Color.Orange * 0.8f, 2f);
+                Draw.Line(Position, node, Color.LightGoldenrodYellow * 0.8f, 2f);
+                Draw.Line(Position, node, Color.Orange * 0.5f, 5f);
+                Draw.Line(Position, node, Color.LightGoldenrodYellow);
             }
             else
             {
-                Draw.Line(nodes[i - 1], vector, Color.Orange * 0.8f, 2f);
-                Draw.Line(nodes[i - 1], vector, Color.LightGoldenrodYellow * 0.8f, 2f);
-                Draw.Line(nodes[i - 1], vector, Color.Orange * 0.5f, 5f);
-                Draw.Line(nodes[i - 1], vector, Color.LightGoldenrodYellow);
+                Draw.Line(nodes[i - 1], node, Color.Orange * 0.8f, 2f);
+                Draw.Line(nodes[i - 1], node, Color.LightGoldenrodYellow * 0.8f, 2f);
+                Draw.Line(nodes[i - 1], node, Color.Orange * 0.5f, 5f);
+                Draw.Line(nodes[i - 1], node, Color.LightGoldenrodYellow);
             }
-            Draw.Circle(vector, 1f, Color.LightGoldenrodYellow, 4f, 10);
+            Draw.Circle(node, 1f, Color.LightGoldenrodYellow, 4f, 10);
         }
         // The circles are drawn after the lines so the hook's ring and core sit on top of the
         // segment ends.
