@@ -37,7 +37,7 @@ public class PlasmaPellet : Entity
         SpeedMax = 40,
         DirectionRange = (float)Math.PI/4f,
         FadeMode = ParticleType.FadeModes.Linear,
-        Acceleration = new(0f, 0f)
+        Acceleration = Vector2.Zero
     };
     public static ParticleType P_Spawn = new ParticleType(ParticleTypes.Dust) {
         Color = Color.White * 0.2f,
@@ -49,7 +49,7 @@ public class PlasmaPellet : Entity
         SpeedMax = 40,
         DirectionRange = (float)Math.PI/4f,
         FadeMode = ParticleType.FadeModes.Linear,
-        Acceleration = new(0f, 0f)
+        Acceleration = Vector2.Zero
     };
     public PlasmaPellet(EntityData data, Vector2 offset) : base(data.Position + offset) {
         sprite = GFX.SpriteBank.Create("dh_plasma");
