@@ -90,7 +90,7 @@ public class Spear : Weapon
                 Vector2 spearPosition = mouse;
 
                 float time = 0.08f;
-                bool spearCheck = false;
+                bool rebounded = false;
 
                 // Thrust phase: for 0.08 s the tip moves out at 280 px/s, about 22 px.
                 while(time > 0) {
@@ -117,7 +117,7 @@ public class Spear : Weapon
                         time = 0;
                         player.Stamina = 110f;
                         Celeste.Freeze(0.05f);
-                        spearCheck = true;
+                        rebounded = true;
                     }
 
                     time -= Engine.DeltaTime;
@@ -141,8 +141,8 @@ public class Spear : Weapon
 
                     // A jump only in the first 0.19 s after a rebound gives a wall jump; the extra
                     // 0.15 s taken off shortens the recovery.
-                    if (spearCheck && Input.Jump && time > 0.35f) {
-                        spearCheck = false;
+                    if (rebounded && Input.Jump && time > 0.35f) {
+                        rebounded = false;
                         player.Speed.Y = -250;
                         player.Speed.X = Math.Sign(Input.MoveX.Value)*170;
                         time -= 0.15f;
@@ -175,11 +175,11 @@ public class Spear : Weapon
 
                         // Offsets are stored so the spear rides a moving solid and the player
                         // keeps their place relative to the spear.
-                        Vector2 s = this.Position - stick.Position;
+                        Vector2 stickOffset = this.Position - stick.Position;
 
-                        Vector2 p = Position - player.Position;
+                        Vector2 playerOffset = Position - player.Position;
                         // The 11 px is added to the player offset used while attached.
-                        p.Y += 11f;
+                        playerOffset.Y += 11f;
 
                         // Marks this press as spent, so releasing it does not throw the spear.
                         awaitRMrelease2 = true;
@@ -189,9 +189,9 @@ public class Spear : Weapon
 
                         // *attaching*
                         while((MInput.Mouse.CheckRightButton || WeaponryAPIModule.Settings.RightClickAlternative.Check) && grace > 0 && player != null && !(Scene as Level).InCutscene) {
-                            Position = stick.Position + s;
-                            player.MoveH(Position.X + p.X - player.Position.X);
-                            player.MoveV(Position.Y + p.Y - player.Position.Y);
+                            Position = stick.Position + stickOffset;
+                            player.MoveH(Position.X + playerOffset.X - player.Position.X);
+                            player.MoveV(Position.Y + playerOffset.Y - player.Position.Y);
                             player.Speed = Vector2.Zero;
 
                             // The hold drains 25 grace per second and stamina mirrors it, so at
@@ -219,8 +219,8 @@ public class Spear : Weapon
                 }
             }
 
-            bool spearPlayerNull = player != null;
-            if (spearPlayerNull && (MInput.Mouse.ReleasedRightButton || WeaponryAPIModule.Settings.RightClickAlternative.Released)){
+            bool hasPlayer = player != null;
+            if (hasPlayer && (MInput.Mouse.ReleasedRightButton || WeaponryAPIModule.Settings.RightClickAlternative.Released)){
                 if (awaitRMrelease2) {
                     awaitRMrelease2 = false;
                 }
@@ -238,14 +238,14 @@ public class Spear : Weapon
                         Celeste.Freeze(0.04f);
 
                         thrown = true;
-                        Vector2 throw_ = new Vector2((float)Math.Cos(angle), (float)Math.Sin(angle));
+                        Vector2 throwDirection = new Vector2((float)Math.Cos(angle), (float)Math.Sin(angle));
 
                         while (thrown) {
                             if (!CollideCheck<Solid>() && !CollideCheck<CrystalStaticSpinner>()){
-                                angle = Calc.Angle(Position, Position + throw_);
+                                angle = Calc.Angle(Position, Position + throwDirection);
                                 // Adds a small downward pull to the direction each frame, so the
                                 // throw curves down at a constant 600 px/s.
-                                throw_.Y += 0.8f*Engine.DeltaTime;
+                                throwDirection.Y += 0.8f*Engine.DeltaTime;
                                 Position += new Vector2((float)Math.Cos(angle), (float)Math.Sin(angle)) * 600f*Engine.DeltaTime;
 
                                 foreach(Entity entity in Scene.Entities) {
@@ -261,7 +261,7 @@ public class Spear : Weapon
                             FinalBoss fb = CollideFirst<FinalBoss>(Position);
                             // Touching the final boss flips the flight direction, once, while it
                             // still heads into the boss.
-                            if (fb != null && Vector2.Dot(throw_, fb.Center - Position) > 0f) throw_ *= -1;
+                            if (fb != null && Vector2.Dot(throwDirection, fb.Center - Position) > 0f) throwDirection *= -1;
 
                             // The throw only ends when right click is pressed; striking a solid
                             // merely stops its movement.
