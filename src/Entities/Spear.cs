@@ -24,8 +24,8 @@ public class Spear : Weapon
     private Vector2 orbitPosition = Vector2.Zero;
     private bool thrown = false;
 
-    private bool awaitRMrelease = false;
-    private bool awaitRMrelease2 = false;
+    private bool awaitRecallRelease = false;
+    private bool awaitLodgeRelease = false;
     private bool locked = false;
 
     /// <summary>
@@ -182,7 +182,7 @@ public class Spear : Weapon
                         playerOffset.Y += 11f;
 
                         // Marks this press as spent, so releasing it does not throw the spear.
-                        awaitRMrelease2 = true;
+                        awaitLodgeRelease = true;
 
                         float grace = 110;
                         locked = true;
@@ -207,7 +207,7 @@ public class Spear : Weapon
             }
 
             if (player != null) {
-                bool holdRM = (MInput.Mouse.CheckRightButton || WeaponryAPIModule.Settings.RightClickAlternative.Check) && player.Stamina > 1f && awaitRMrelease == false && awaitRMrelease2 == false;
+                bool holdRM = (MInput.Mouse.CheckRightButton || WeaponryAPIModule.Settings.RightClickAlternative.Check) && player.Stamina > 1f && awaitRecallRelease == false && awaitLodgeRelease == false;
                 if ((MInput.Mouse.PressedRightButton || WeaponryAPIModule.Settings.RightClickAlternative.Pressed) && player.Stamina > 1f && !CollideCheck<Solid>() && !CollideCheck<CrystalStaticSpinner>()) {
                     Audio.Play("event:/melberel_spear_creak");
                 }
@@ -221,8 +221,8 @@ public class Spear : Weapon
 
             bool hasPlayer = player != null;
             if (hasPlayer && (MInput.Mouse.ReleasedRightButton || WeaponryAPIModule.Settings.RightClickAlternative.Released)){
-                if (awaitRMrelease2) {
-                    awaitRMrelease2 = false;
+                if (awaitLodgeRelease) {
+                    awaitLodgeRelease = false;
                 }
                 else {
                     Audio.Play("event:/melberel_spear");
@@ -231,8 +231,8 @@ public class Spear : Weapon
                     // The release after recalling a thrown spear by pressing right click only
                     // resets the flag and does not throw again; with no stamina left nothing is
                     // thrown.
-                    if (awaitRMrelease) {
-                        awaitRMrelease = false;
+                    if (awaitRecallRelease) {
+                        awaitRecallRelease = false;
                     }
                     else if (player.Stamina > 0f) {
                         Celeste.Freeze(0.04f);
@@ -267,7 +267,7 @@ public class Spear : Weapon
                             // merely stops its movement.
                             if (MInput.Mouse.PressedRightButton || WeaponryAPIModule.Settings.RightClickAlternative.Pressed) {
                                 thrown = false;
-                                awaitRMrelease = true;
+                                awaitRecallRelease = true;
                             }
 
                             yield return null;
