@@ -98,7 +98,7 @@ public class DupeBooster : Entity {
     private void AppearParticles() {
         ParticleSystem particlesBG = SceneAs<Level>().ParticlesBG;
         for (int i = 0; i < 360; i += 30) {
-            particlesBG.Emit(red ? P_RedAppear : P_Appear, 1, Center, Vector2.One * 2f, (float)i * (MathF.PI / 180f));
+            particlesBG.Emit(red ? P_RedAppear : P_Appear, 1, Center, Vector2.One * 2f, i * (MathF.PI / 180f));
         }
     }
 
@@ -178,19 +178,19 @@ public class DupeBooster : Entity {
         float angle = (-dir).Angle();
         // The sprite follows the player while the player state stays at 2 or 5 and no dash has
         // cleared BoostingPlayer.
-        while ((player.StateMachine.State == 2 || player.StateMachine.State == 5) && BoostingPlayer) {
+        while ((player.StateMachine.State == Player.StDash || player.StateMachine.State == Player.StRedDash) && BoostingPlayer) {
             sprite.RenderPosition = player.Center + playerOffset;
             loopingSfx.Position = sprite.Position;
 
             if (Scene.OnInterval(0.02f)) {
-                (Scene as Level).ParticlesBG.Emit(particleType, 2, player.Center - dir * 3f + new Vector2(0f, -2f), new Vector2(3f, 3f), angle);
+                (Scene as Level).ParticlesBG.Emit(particleType, 2, player.Center - dir * 3f + playerOffset, new Vector2(3f, 3f), angle);
             }
 
             yield return null;
         }
 
         PlayerReleased();
-        if (player.StateMachine.State == 4) {
+        if (player.StateMachine.State == Player.StBoost) {
             sprite.Visible = false;
         }
         // The persistent tag must outlive the whole transition, or the booster would be dropped
@@ -212,8 +212,8 @@ public class DupeBooster : Entity {
         Audio.Play(red ? "event:/game/05_mirror_temple/redbooster_end" : "event:/game/04_cliffside/greenbooster_end", sprite.RenderPosition);
         sprite.Play("pop");
         cannotUseTimer = 0f;
-        // Matches RespawnTime; Update counts it down and calls Respawn when it reaches zero.
-        respawnTimer = 1f;
+        // Update counts it down and calls Respawn when it reaches zero.
+        respawnTimer = RespawnTime;
         BoostingPlayer = false;
         wiggler.Stop();
         loopingSfx.Stop();
@@ -252,9 +252,9 @@ public class DupeBooster : Entity {
         // center when no player overlaps.
         if (!dashRoutine.Active && respawnTimer <= 0f) {
             Vector2 target = Vector2.Zero;
-            Player entity = Scene.Tracker.GetEntity<Player>();
-            if (entity != null && CollideCheck(entity)) {
-                target = entity.Center + playerOffset - Position;
+            Player player = Scene.Tracker.GetEntity<Player>();
+            if (player != null && CollideCheck(player)) {
+                target = player.Center + playerOffset - Position;
             }
             sprite.Position = Calc.Approach(sprite.Position, target, 80f * Engine.DeltaTime);
         }
@@ -287,9 +287,9 @@ public class DupeBooster : Entity {
         // longer and raises bloom by 0.25, also stored in the session.
         if (Ch9HubTransition) {
             Level level = scene as Level;
-            foreach (Backdrop item in level.Background.GetEach<Backdrop>("bright")) {
-                item.ForceVisible = false;
-                item.FadeAlphaMultiplier = 1f;
+            foreach (Backdrop backdrop in level.Background.GetEach<Backdrop>("bright")) {
+                backdrop.ForceVisible = false;
+                backdrop.FadeAlphaMultiplier = 1f;
             }
             level.Bloom.Base = AreaData.Get(level).BloomBase + 0.25f;
             level.Session.BloomBaseAdd = 0.25f;
