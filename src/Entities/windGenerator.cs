@@ -14,7 +14,7 @@ using FMOD.Studio;
 namespace Celeste.Mod.MelbeRel.Entities {
     [CustomEntity("MelbeRel/windGenerator")]
     public class WindGenerator : Solid {
-        public float height;
+        public float length;
         private Sprite sprite;
         public Vector2 boundMin;
         public Vector2 boundMax;
@@ -55,36 +55,36 @@ namespace Celeste.Mod.MelbeRel.Entities {
             float dir = data.Int("direction", 0);
 
             if (dir == 0f) {
-                height = h;
+                length = h;
             } else {
-                height = w;
+                length = w;
             }
             
             direction = (int)dir;
             sprite = GFX.SpriteBank.Create("dh_windGenerator");
 
             if (dir == 0f) {
-                // For upward wind the fan body sits at the bottom, below a column height pixels
+                // For upward wind the fan body sits at the bottom, below a column length pixels
                 // tall.
-                Collider = new Hitbox(24, 24, 0f, height + 4);
+                Collider = new Hitbox(24, 24, 0f, length + 4);
                 boundMin = new Vector2(Position.X - 4, Position.Y);
-                boundMax = new Vector2(Position.X + 28, Position.Y + height + 32);
+                boundMax = new Vector2(Position.X + 28, Position.Y + length + 32);
                 windForce = new Vector2(0, -1);
             }
 
             if (dir == 1f) {
-                Collider = new Hitbox(24, 24, height + 16, -4);
+                Collider = new Hitbox(24, 24, length + 16, -4);
                 boundMin = new Vector2(Position.X + 8, Position.Y - 4);
-                // The zone runs from the left edge out past the fan, which sits at height + 16 on
+                // The zone runs from the left edge out past the fan, which sits at length + 16 on
                 // the right.
-                boundMax = new Vector2(Position.X + height + (16 + 24 + 3), Position.Y + 20);
+                boundMax = new Vector2(Position.X + length + (16 + 24 + 3), Position.Y + 20);
                 windForce = new Vector2(-1, 0);
             }
 
             if (dir == 2f) {
                 Collider = new Hitbox(24, 24, 0, -4);
                 boundMin = new Vector2(Position.X, Position.Y - 4);
-                boundMax = new Vector2(Position.X + height + (16 + 24 - 13), Position.Y + 21);
+                boundMax = new Vector2(Position.X + length + (16 + 24 - 13), Position.Y + 21);
                 windForce = new Vector2(1, 0);
             }
 
@@ -175,10 +175,10 @@ namespace Celeste.Mod.MelbeRel.Entities {
             Level level = base.SceneAs<Level>();
             Vector2 pos = new Vector2();
             if (direction == 0) {
-                pos = new Vector2(Position.X + 12, Position.Y + height + 0);
+                pos = new Vector2(Position.X + 12, Position.Y + length + 0);
             }
             if (direction == 1) {
-                pos = new Vector2(Position.X + height + 12, Position.Y - 8);
+                pos = new Vector2(Position.X + length + 12, Position.Y - 8);
             }
             
             if (direction == 2) {
@@ -201,16 +201,16 @@ namespace Celeste.Mod.MelbeRel.Entities {
                 yield return 0.2f + Calc.NextFloat(Calc.Random, 0.1f);
                 if (direction == 0) {
                     WindParticle windParticle = new WindParticle(
-                        new Vector2(Position.X + 12, Position.Y + height + 0),
-                        height,
+                        new Vector2(Position.X + 12, Position.Y + length + 0),
+                        length,
                         direction
                     );
                     Scene.Add(windParticle);
                 }
                 if (direction == 1) {
                     WindParticle windParticle = new WindParticle(
-                        new Vector2(Position.X + height + 12 + 10, Position.Y - 8),
-                        height,
+                        new Vector2(Position.X + length + 12 + 10, Position.Y - 8),
+                        length,
                         direction
                     );
                     Scene.Add(windParticle);
@@ -218,7 +218,7 @@ namespace Celeste.Mod.MelbeRel.Entities {
                 if (direction == 2) {
                     WindParticle windParticle = new WindParticle(
                         new Vector2(Position.X + 12, Position.Y - 8),
-                        height,
+                        length,
                         direction
                     );
                     Scene.Add(windParticle);
@@ -233,11 +233,11 @@ namespace Celeste.Mod.MelbeRel.Entities {
             sprite.DrawOutline(Calc.HexToColor("722731"));
             sprite.Position = Position;
             if (direction == 0) {
-                sprite.Position.Y += height + 16;
+                sprite.Position.Y += length + 16;
                 sprite.Position.X += 12;
             }
             if (direction == 1) {
-                sprite.Position.X += height + 16 + 12;
+                sprite.Position.X += length + 16 + 12;
                 sprite.Position.Y += 8;
                 sprite.Rotation = Calc.ToRad(-90);
             }
@@ -255,19 +255,19 @@ namespace Celeste.Mod.MelbeRel.Entities {
 
         /// <summary>
         /// A wind streak that drifts one pixel per 60fps frame in the fan's direction and removes
-        /// itself after travelling height + 18 pixels.
+        /// itself after travelling length + 18 pixels.
         /// </summary>
         public class WindParticle : Monocle.Entity {
             private Sprite sprite;
-            private float height;
+            private float length;
             private int direction;
-            public WindParticle(Vector2 position, float height, int direction) {
+            public WindParticle(Vector2 position, float length, int direction) {
                 Position = position;
                 sprite = GFX.SpriteBank.Create("dh_windGenerator");
                 sprite.Play("wind");
                 sprite.Color = Color.White * 0.3f;
 
-                this.height = height;
+                this.length = length;
                 this.direction = direction;
 
                 // Directions 1 and 2 share the same 90 degree rotation, so left and right streaks
@@ -292,12 +292,12 @@ namespace Celeste.Mod.MelbeRel.Entities {
                 if (direction == 2) {
                     Position.X += Engine.DeltaTime * 60;
                 }
-                height -= Engine.DeltaTime * 60f;
+                length -= Engine.DeltaTime * 60f;
 
 
                 // Removing at -18 rather than 0 lets the streak move 18 pixels past the end of the
                 // column before it goes away.
-                if (height < -18) {
+                if (length < -18) {
                     RemoveSelf();
                 }
             }
