@@ -105,7 +105,7 @@ namespace Celeste.Mod.MelbeRel.Entities
             }
             // The player is forced to state 0 every frame so that riding overrides normal
             // movement.
-            player.StateMachine.State = 0;
+            player.StateMachine.State = Player.StNormal;
 
             Speed.Y += 10 * Engine.DeltaTime;
             Speed.X += Input.MoveX * 4 * Engine.DeltaTime;
