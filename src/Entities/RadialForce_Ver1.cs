@@ -15,7 +15,7 @@ namespace Celeste.Mod.MelbeRel.Entities
         private float max;
         private float min;
 
-        private Vector2 acceleration = new Vector2(0, 0);
+        private Vector2 acceleration = Vector2.Zero;
 
 
         public RadialForce_Ver1(EntityData data, Vector2 offset) : base(data.Position + offset)
@@ -45,18 +45,18 @@ namespace Celeste.Mod.MelbeRel.Entities
                     // direction is zero.
                     acceleration = new Vector2(strength * normalize.X * (size / distance), strength * normalize.Y * (size / distance));
 
-                    Vector2 holder = new Vector2(acceleration.X, acceleration.Y);
+                    Vector2 clamped = new Vector2(acceleration.X, acceleration.Y);
                     // The clamp applies max first and then min, so min wins if min is above max.
                     // Max defaults to 999 and min to 0.
-                    if (holder.LengthSquared() > (max * max))
+                    if (clamped.LengthSquared() > (max * max))
                     {
-                        holder = holder.SafeNormalize() * max;
+                        clamped = clamped.SafeNormalize() * max;
                     }
-                    if (holder.LengthSquared() < (min * min))
+                    if (clamped.LengthSquared() < (min * min))
                     {
-                        holder = holder.SafeNormalize() * min;
+                        clamped = clamped.SafeNormalize() * min;
                     }
-                    acceleration = holder;
+                    acceleration = clamped;
                     // Scaled so the force per second is the same at any frame rate; the values are
                     // tuned for 60 fps.
                     acceleration *= Engine.DeltaTime * 60;
