@@ -26,7 +26,7 @@ public class SanabiTruck_Ver3 : Solid
     float hb_y;
     float hb_w;
     float hb_h;
-    float bluespeed;
+    float blueMoveTime;
     bool blue;
     bool bluestate;
 
@@ -36,11 +36,11 @@ public class SanabiTruck_Ver3 : Solid
     public SanabiTruck_Ver3(EntityData data, Vector2 offset) : base(data.Position + offset, 16f, 16f, false) {
         sprite = GFX.SpriteBank.Create("dh_sanabiTruck");
         facesprite = GFX.SpriteBank.Create("dh_sanabiTruck");
-        bluespeed = data.Float("blueMoveTime", 2f);
-        hb_x = data.Float("hb_x", (float)-48);
-        hb_y = data.Float("hb_y", (float)-32);
-        hb_w = data.Float("hb_w", (float)96);
-        hb_h = data.Float("hb_h", (float)64);
+        blueMoveTime = data.Float("blueMoveTime", 2f);
+        hb_x = data.Float("hb_x", -48f);
+        hb_y = data.Float("hb_y", -32f);
+        hb_w = data.Float("hb_w", 96f);
+        hb_h = data.Float("hb_h", 64f);
         // Only the first node is used; any more are ignored.
         if (data.Nodes.Length != 0) {
             sprite.Play("blue_idle");
@@ -117,7 +117,6 @@ public class SanabiTruck_Ver3 : Solid
         initPos = Position;
         while (true)
         {
-            var player = Scene.Tracker.GetEntity<Player>();
             if (!blue)
             {
                 if (HasPlayerRider())
@@ -127,7 +126,7 @@ public class SanabiTruck_Ver3 : Solid
                         // Ridden and not touching a solid, the truck sinks; holding down sinks it
                         // faster.
                         Speed.Y += 1.1f * Engine.DeltaTime * 60f;
-                        if ((int)Input.MoveY > 0)
+                        if (Input.MoveY > 0)
                         {
                             Speed.Y += 1.6f * Engine.DeltaTime * 60f;
                         }
@@ -152,8 +151,8 @@ public class SanabiTruck_Ver3 : Solid
             {
                 if (bluestate)
                 {
-                    // bluetime goes 0 to 1 in bluemoveTime seconds; 0 would divide by zero.
-                    bluetime += Engine.DeltaTime / bluespeed;
+                    // bluetime goes 0 to 1 in blueMoveTime seconds; 0 would divide by zero.
+                    bluetime += Engine.DeltaTime / blueMoveTime;
                     if (bluetime > 1f)
                     {
                         bluetime = 1f;
@@ -171,7 +170,7 @@ public class SanabiTruck_Ver3 : Solid
                     }
                 } else
                 {
-                    bluetime -= Engine.DeltaTime / bluespeed;
+                    bluetime -= Engine.DeltaTime / blueMoveTime;
                     if (bluetime < 0f)
                     {
                         bluetime = 0f;
