@@ -49,7 +49,7 @@ namespace Celeste.Mod.MelbeRel.Entities
                 }
 
                 player = level.Tracker.GetEntity<Player>();
-                frozenCameraPos = camera.Position;
+                freeCameraPos = camera.Position;
 
                 if (player != null)
                 {
@@ -57,7 +57,7 @@ namespace Celeste.Mod.MelbeRel.Entities
 
                     // The player's offset from the camera is kept so that the player can be placed
                     // back at the same relative spot when spectating ends.
-                    offset = frozenPlayerPos - frozenCameraPos;
+                    offset = frozenPlayerPos - freeCameraPos;
                 }
 
                 MouseState mouse;
@@ -94,13 +94,13 @@ namespace Celeste.Mod.MelbeRel.Entities
 
                     velocity += new Vector2(Input.MoveX * 12f, Input.MoveY * 12f) * Engine.DeltaTime;
                     // Frame-rate-aware damping; motion adds a smoothed lag on top of
-                    // frozenCameraPos.
+                    // freeCameraPos.
                     velocity /= 4f * Engine.DeltaTime + 1;
-                    frozenCameraPos += velocity * Engine.DeltaTime * 60 * speed;
+                    freeCameraPos += velocity * Engine.DeltaTime * 60 * speed;
                     motion += velocity / (3f * Engine.DeltaTime * 60 + 1);
                     motion /= 18f * Engine.DeltaTime + 1;
 
-                    Vector2 position = frozenCameraPos + motion;
+                    Vector2 position = freeCameraPos + motion;
 
                     if (MelbeRelModule.Settings.SpectatorCameraBounds)
                     {
@@ -126,8 +126,8 @@ namespace Celeste.Mod.MelbeRel.Entities
                 {
                     // On exit, the player is moved to where the ghost sprite was drawn, floored to
                     // whole pixels.
-                    player.Position.X = (float)Math.Floor((frozenCameraPos + offset).X);
-                    player.Position.Y = (float)Math.Floor((frozenCameraPos + offset).Y);
+                    player.Position.X = (float)Math.Floor((freeCameraPos + offset).X);
+                    player.Position.Y = (float)Math.Floor((freeCameraPos + offset).Y);
 
                     player.Active = true;
                     player.Speed = Vector2.Zero;
@@ -142,7 +142,7 @@ namespace Celeste.Mod.MelbeRel.Entities
             if (sprite != null && camera != null && sprite.Visible)
             {
                 sprite.Color = Color.White * 0.5f;
-                sprite.Position = frozenCameraPos + offset;
+                sprite.Position = freeCameraPos + offset;
                 sprite.Render();
             }
         }
@@ -160,7 +160,7 @@ namespace Celeste.Mod.MelbeRel.Entities
         private Player player;
 
         private Vector2 frozenPlayerPos;
-        private Vector2 frozenCameraPos;
+        private Vector2 freeCameraPos;
         private Vector2 velocity = Vector2.Zero;
 
         private Vector2 motion;
