@@ -244,8 +244,6 @@ namespace Monocle
                 Add(component);
         }
 
-        public T Get<T>() where T : Component => components.OfType<T>().FirstOrDefault();
-
         public void Remove(Component component)
         {
             if (components.Remove(component))
