@@ -110,6 +110,7 @@ namespace Celeste.Mod.MelbeRel.Entities
             Speed.Y += 10 * Engine.DeltaTime;
             Speed.X += Input.MoveX * 4 * Engine.DeltaTime;
             bool xCol = MoveCheck(new Vector2(Speed.X, 0));
+            MoveHCollideSolids(Speed.X, false);
             if (xCol) Speed.X = 0f;
             // Damping: at 60 fps the speed is divided by about 1.042 per frame.
             Speed.X /= (2.5f * Engine.DeltaTime + 1);

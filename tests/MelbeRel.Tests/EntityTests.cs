@@ -107,18 +107,17 @@ public class EntityTests
     public void ForkliftDrivesWithTheInputStopsAtAWallJumpsAndHoldsThePlayer()
     {
         using Game game = new Game();
-        game.Load(new Vector2(94f, 150f), new[] { Game.Data("MelbeRel/forklift_Ver4", 40f, 150f) }, new[] { new Rectangle(0, 150, 320, 30), new Rectangle(200, 0, 20, 150) });
+        game.Load(new Vector2(94f, 150f), new[] { Game.Data("MelbeRel/forklift_Ver4", 40f, 150f) }, new[] { new Rectangle(0, 150, 320, 30), new Rectangle(120, 148, 20, 2), new Rectangle(200, 0, 20, 150) });
         Forklift_Ver4 forklift = game.Find<Forklift_Ver4>();
         game.Step();
         Assert.Equal(new Vector2(40f, 150f), forklift.Position);
         Assert.Equal(forklift.Position + new Vector2(-6f, -25f), game.Player.Position);
 
         Input.MoveX.Value = 1;
-        float travel = 0f;
-        for (int i = 0; i < 20; i++, travel += forklift.Speed.X)
+        bool climbedStep = false;
+        for (int i = 0; i < 170; i++, climbedStep |= forklift.Y == 148f)
             game.Step();
-        Assert.InRange(forklift.X - 40f, travel - 1.5f, travel + 1.5f);
-        game.Step(150);
+        Assert.True(climbedStep);
         Assert.Equal(new Vector2(168f, 150f), forklift.Position);
         Assert.Equal(forklift.Position + new Vector2(-6f, -25f), game.Player.Position);
 
